@@ -23,7 +23,7 @@ using System.ComponentModel;
 
 namespace TordaVan
 {
-    using static VelvoniaSDK;
+    using static XearSDK;
 
     public partial class MainWindow : Window
     {

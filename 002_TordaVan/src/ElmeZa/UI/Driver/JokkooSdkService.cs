@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using ElmeZa.UI.Driver.CmJokkoo;
-using ElmeZa.UI.Helpers;
+using TordaVan.Helpers;
 using static Zalrerel.CmJokkoo;
 
 namespace ElmeZa.UI.Driver

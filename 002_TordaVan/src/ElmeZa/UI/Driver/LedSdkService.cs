@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Media;
 using ElmeZa.UI.Driver.CmLED;  
-using ElmeZa.UI.Helpers;
+using TordaVan.Helpers;
 
 namespace ElmeZa.UI.Driver
 {

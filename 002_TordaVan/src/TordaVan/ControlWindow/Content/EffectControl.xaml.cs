@@ -6,7 +6,7 @@ using System.Windows.Controls;
 
 using TordaVan.Driver;
 using TordaVan.Driver.DeviceInfo;
-using TordaVan.Driver.XearSDK;
+using static TordaVan.Driver.XearSDK;
 using TordaVan.EffectControls;
 
 namespace TordaVan.ControlWindow.Content

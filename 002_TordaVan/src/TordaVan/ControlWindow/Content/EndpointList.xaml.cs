@@ -1,8 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 
-using WindowConstantDefinition;
+using static TordaVan.ControlWindow.Content.WindowConstantDefinition;
 using TordaVan.Driver;
 using TordaVan.Driver.DeviceInfo;
 using TordaVan.UserControls;
@@ -20,6 +21,8 @@ namespace TordaVan.ControlWindow.Content
 
             this.Name = "EndpointList";
         }
+
+        public List<string> propertyNames { get; set; } = new List<string>();
 
         /// <summary>
         /// Explicit interface entry. Dispatcher.Invoke blocks the caller until the refresh has run

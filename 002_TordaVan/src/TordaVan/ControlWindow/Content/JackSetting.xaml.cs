@@ -5,9 +5,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using WindowConstantDefinition;
+using static TordaVan.ControlWindow.Content.WindowConstantDefinition;
 using TordaVan.Driver.DeviceInfo;
-using static TordaVan.Driver.VelvoniaSDK;
+using static TordaVan.Driver.XearSDK;
 
 namespace TordaVan.ControlWindow.Content
 {
@@ -30,6 +30,13 @@ namespace TordaVan.ControlWindow.Content
         }
 
         #region Implement IUsrCtrlProperty event & method by user
+        public List<string> propertyNames { get; set; } = new List<string>();
+
+        public void RefreshAllControls()
+        {
+            UpdateUI();
+        }
+
         void IUsrCtrlProperty.UpdateUI()
         {
             Console.WriteLine($"{this.GetType().ToString()}: UpdateUI()");

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using XearSDK;
+using static TordaVan.Driver.XearSDK;
 
 namespace TordaVan.Driver.DeviceInfo
 {

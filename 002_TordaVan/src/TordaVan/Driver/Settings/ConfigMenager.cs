@@ -137,6 +137,14 @@ namespace TordaVan.Driver.Settings
         {
             return configHelper.Load<Dictionary<string, string>>(GetTempConfigPath(eqProfileFileName));
         }
+        public void SaveLEDConfig(JsonLEDConfig ledConfig)
+        {
+            configHelper.Save(GetTempConfigPath(ledFileName), ledConfig);
+        }
+        public JsonLEDConfig LoadLEDConfig()
+        {
+            return configHelper.Load<JsonLEDConfig>(GetTempConfigPath(ledFileName));
+        }
         private Dictionary<string, string> LoadLangDisplay()
         {
             return configHelper.Load<Dictionary<string, string>>(GetLangDisplayNamePath());

@@ -43,8 +43,8 @@ namespace TordaVan.EffectControls.HeadTracking
             htGuide.Visibility = Visibility.Visible;
 
             int iHeadTrackingOrientationEnable = 1;
-            Driver.VelvoniaSDK.CmErr errorCode;
-            Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, "HeadTracking_Orientation_Enable", out iHeadTrackingOrientationEnable, out errorCode);
+            Driver.XearSDK.CmErr errorCode;
+            Driver.XearSDK.GetProperty(AudioEndpointUID, "HeadTracking_Orientation_Enable", out iHeadTrackingOrientationEnable, out errorCode);
             isEnableHeadTrackingPressed = (iHeadTrackingOrientationEnable == 1);
             CheckStepState();
 

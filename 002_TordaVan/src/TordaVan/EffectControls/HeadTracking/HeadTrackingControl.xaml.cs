@@ -46,6 +46,11 @@ namespace TordaVan.EffectControls.HeadTracking
         
         public List<string> propertyNames { get; set; } = new List<string>();
 
+        void IUsrCtrlProperty.UpdateUI()
+        {
+            RefreshAllControls();
+        }
+
         /// <summary>
         /// Drives 3D audio, reverb and head tracking for one endpoint and hosts the shared 3D view.
         /// </summary>
@@ -119,14 +124,14 @@ namespace TordaVan.EffectControls.HeadTracking
             int iValue = 0;
 
             iValue = yaw + 180;
-            Driver.VelvoniaSDK.CmErr errorCode;
-            Driver.VelvoniaSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Yaw, iValue, out errorCode);
+            Driver.XearSDK.CmErr errorCode;
+            Driver.XearSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Yaw, iValue, out errorCode);
 
             iValue = pitch + 180;
-            Driver.VelvoniaSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Pitch, iValue, out errorCode);
+            Driver.XearSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Pitch, iValue, out errorCode);
 
             iValue = roll + 180;
-            Driver.VelvoniaSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Roll, iValue, out errorCode);
+            Driver.XearSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Roll, iValue, out errorCode);
         }
 
         private void HeadTracking_Loaded(object sender, RoutedEventArgs e)
@@ -170,15 +175,15 @@ namespace TordaVan.EffectControls.HeadTracking
 
             // Truncated: 10.9 becomes 10.
             int iDetectTime = (int)drecenter_acceleration;
-            Driver.VelvoniaSDK.CmErr errorCode;
-            Driver.VelvoniaSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_DetectTime, iDetectTime, out errorCode);
+            Driver.XearSDK.CmErr errorCode;
+            Driver.XearSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_DetectTime, iDetectTime, out errorCode);
 
             string hidPath = "";
-            Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, "EndpointID", out hidPath, out errorCode);
+            Driver.XearSDK.GetProperty(AudioEndpointUID, "EndpointID", out hidPath, out errorCode);
             int USBVID;
-            Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, "USBVendorID", out USBVID, out errorCode);
+            Driver.XearSDK.GetProperty(AudioEndpointUID, "USBVendorID", out USBVID, out errorCode);
             int USBPID;
-            Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, "USBProductID", out USBPID, out errorCode);  
+            Driver.XearSDK.GetProperty(AudioEndpointUID, "USBProductID", out USBPID, out errorCode);  
             // The server is created once and reused across loads.
             if (pipeServer == null)
             {
@@ -205,21 +210,21 @@ namespace TordaVan.EffectControls.HeadTracking
         public void RefreshAllControls()
         {
             int iValue = 0;
-            Driver.VelvoniaSDK.CmErr errorCode;
-            if (Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Enable, out iValue, out errorCode))
+            Driver.XearSDK.CmErr errorCode;
+            if (Driver.XearSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Enable, out iValue, out errorCode))
             {
                 Btn_Enable.IsChecked = (iValue == 1);
                 b3DAudioEnable = Btn_Enable.IsChecked.GetValueOrDefault();
             }
 
-            if (Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Orientation_Enable, out iValue, out errorCode))
+            if (Driver.XearSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Orientation_Enable, out iValue, out errorCode))
             {
                 Btn_EnableHeadTracking.IsChecked = (iValue == 1);
                 bHeadTrackingOrientationEnable = Btn_EnableHeadTracking.IsChecked.GetValueOrDefault();
             }
 
             iValue = 0;
-            if (Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Reverb, out iValue, out errorCode))
+            if (Driver.XearSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Reverb, out iValue, out errorCode))
             {
                 Btn_EnableReverb.IsChecked = (iValue == 1);
             }
@@ -313,8 +318,8 @@ namespace TordaVan.EffectControls.HeadTracking
             if (b3DAudioEnable && bHeadTrackingOrientationEnable)
             {
                 int iValue = 0;
-                Driver.VelvoniaSDK.CmErr errorCode;
-                if (Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Yaw, out iValue, out errorCode))
+                Driver.XearSDK.CmErr errorCode;
+                if (Driver.XearSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Yaw, out iValue, out errorCode))
                 {
                     iYaw = iValue - 180;
                 }
@@ -323,7 +328,7 @@ namespace TordaVan.EffectControls.HeadTracking
                     return;
                 }
 
-                if (Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Roll, out iValue, out errorCode))
+                if (Driver.XearSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Roll, out iValue, out errorCode))
                 {
                     iRoll = iValue - 180;
                 }
@@ -332,7 +337,7 @@ namespace TordaVan.EffectControls.HeadTracking
                     return;
                 }
 
-                if (Driver.VelvoniaSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Pitch, out iValue, out errorCode))
+                if (Driver.XearSDK.GetProperty(AudioEndpointUID, propertyName_HeadTracking_Pitch, out iValue, out errorCode))
                 {
                     iPitch = iValue - 180;
                 }
@@ -356,8 +361,8 @@ namespace TordaVan.EffectControls.HeadTracking
             int iValue;
             iValue = Btn_Enable.IsChecked.GetValueOrDefault() ? 1 : 0;
             b3DAudioEnable = Btn_Enable.IsChecked.GetValueOrDefault();
-            Driver.VelvoniaSDK.CmErr errorCode;
-            Driver.VelvoniaSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Enable, iValue, out errorCode);
+            Driver.XearSDK.CmErr errorCode;
+            Driver.XearSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Enable, iValue, out errorCode);
             // Also passes the new state to the HID path as a single byte.
             Driver.DriverInstance.getInstance().SetHIDStatus(AudioEndpointUID, propertyName_HeadTracking_Enable, (byte)iValue);
         }
@@ -366,8 +371,8 @@ namespace TordaVan.EffectControls.HeadTracking
         {
             int iValue;
             iValue = Btn_EnableReverb.IsChecked.GetValueOrDefault() ? 1 : 0;
-            Driver.VelvoniaSDK.CmErr errorCode;
-            Driver.VelvoniaSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Reverb, iValue, out errorCode);
+            Driver.XearSDK.CmErr errorCode;
+            Driver.XearSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Reverb, iValue, out errorCode);
         }
 
         private void Btn_EnableHeadTracking_Click(object sender, RoutedEventArgs e)
@@ -375,8 +380,8 @@ namespace TordaVan.EffectControls.HeadTracking
             int iValue;
             iValue = Btn_EnableHeadTracking.IsChecked.GetValueOrDefault() ? 1 : 0;
             bHeadTrackingOrientationEnable = Btn_EnableHeadTracking.IsChecked.GetValueOrDefault();
-            Driver.VelvoniaSDK.CmErr errorCode;
-            Driver.VelvoniaSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Orientation_Enable, iValue, out errorCode);
+            Driver.XearSDK.CmErr errorCode;
+            Driver.XearSDK.SetProperty(AudioEndpointUID, propertyName_HeadTracking_Orientation_Enable, iValue, out errorCode);
 
             if (guideWindow != null)
             {

@@ -333,7 +333,7 @@ namespace TordaVan.EffectControls.MagicVoice2 {
                             //
                             int iPos = videoMemory.IndexOf(".");
                             int sPos = systemMemory.IndexOf(".");
-                            if ((iPos != -1) && (sPos != -1) && (videoMemory.Length >= iPos + 2) && (systemMemory.Length >= sPos))
+                            if ((iPos != -1) && (sPos != -1) && (videoMemory.Length >= iPos + 2) && (systemMemory.Length >= sPos + 2))
                             {
                                 // Cuts rather than rounds to one digit after the point: "7.96"
                                 // becomes "7.9".
@@ -438,7 +438,7 @@ namespace TordaVan.EffectControls.MagicVoice2 {
 
         public int ClearPitchEstimationResult(){
             // 0 means estimation is done, so writing 1 marks it as not done.
-            return ToolsHelper.SetRegistryDataInt(RVC_REG_SUB_KEY, "PitchEstResult", "1");
+            return ToolsHelper.SetRegistryDataInt(RVC_REG_SUB_KEY, "PitchEstResult", 1);
         }
 
         //

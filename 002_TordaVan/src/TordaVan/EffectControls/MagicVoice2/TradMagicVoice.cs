@@ -38,17 +38,17 @@ namespace TordaVan.EffectControls.MagicVoice2
         public int SetEnable(bool isEnable)
         {
             int iEnable = (isEnable) ? (1) : (0);
-            VelvoniaSDK.CmErr errorCode;
-            VelvoniaSDK.SetProperty(AudioEndpointUID, propertyName_VelvoniaMagicVoice_Enable, iEnable, out errorCode);
+            XearSDK.CmErr errorCode;
+            XearSDK.SetProperty(AudioEndpointUID, propertyName_VelvoniaMagicVoice_Enable, iEnable, out errorCode);
             // Returns 1 on success and 0 on any failure, unlike SetTarget, which returns the raw
             // error code.
-            return (errorCode == VelvoniaSDK.CmErr.CE_OK) ? (1) : (0);
+            return (errorCode == XearSDK.CmErr.OK) ? (1) : (0);
         }
         public bool IsEnabled()
         {
             int iEnable = 0;
-            VelvoniaSDK.CmErr errorCode;
-            if (VelvoniaSDK.GetProperty(AudioEndpointUID, propertyName_VelvoniaMagicVoice_Enable, out iEnable, out errorCode))
+            XearSDK.CmErr errorCode;
+            if (XearSDK.GetProperty(AudioEndpointUID, propertyName_VelvoniaMagicVoice_Enable, out iEnable, out errorCode))
             {
                 // Only exactly 1 counts as enabled; any other value reads as disabled.
                 return (iEnable == 1) ? (true) : (false);
@@ -62,16 +62,16 @@ namespace TordaVan.EffectControls.MagicVoice2
         }
         public int SetTarget(MagicVoice2Target target)
         {
-            VelvoniaSDK.CmErr errorCode;
-            VelvoniaSDK.SetProperty(AudioEndpointUID, propertyName_VelvoniaMagicVoice_Mode, (int)target, out errorCode);
-            // Returns the driver error code cast to int, so CE_OK's value means success.
+            XearSDK.CmErr errorCode;
+            XearSDK.SetProperty(AudioEndpointUID, propertyName_VelvoniaMagicVoice_Mode, (int)target, out errorCode);
+            // Returns the driver error code cast to int, so OK's value means success.
             return (int)errorCode;
         }
         public MagicVoice2Target GetTarget()
         {
             int iTarget;
-            VelvoniaSDK.CmErr errorCode;
-            if (VelvoniaSDK.GetProperty(AudioEndpointUID, propertyName_VelvoniaMagicVoice_Mode, out iTarget, out errorCode))
+            XearSDK.CmErr errorCode;
+            if (XearSDK.GetProperty(AudioEndpointUID, propertyName_VelvoniaMagicVoice_Mode, out iTarget, out errorCode))
             {
                 // Any value outside the four known targets maps to None.
                 if (iTarget == (int)MagicVoice2Target.Monster)

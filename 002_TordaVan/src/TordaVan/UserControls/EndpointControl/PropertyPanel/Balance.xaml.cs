@@ -244,7 +244,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
             CmErr cmErr;
             XearSDK.GetProperty(_endpointUID, "VolumeLevelScalar", out Left_Right_Volume, out cmErr, Held);
 
-            for (Held = 0; Held <= _channelCount; Held++)
+            for (Held = 0; Held < _channelCount; Held++)
             {
                 XearSDK.SetProperty(_endpointUID, "VolumeLevelScalar",
                                     new ChannelVolume { Channel = Held, Volume = Left_Right_Volume[0] }, out cmErr);

@@ -2,8 +2,9 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using Zalrerel.XearSDK;
+using static TordaVan.Driver.XearSDK;
 using ElmeZa.UI.Driver;
+using TordaVan.Driver;
 
 namespace ElmeZa.UI.UserControls.EndpointControl.PropertyPanel
 {
