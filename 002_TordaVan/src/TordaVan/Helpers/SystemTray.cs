@@ -16,13 +16,18 @@ namespace TordaVan.Helpers
         public event Action CloseWindowRequested;
 
         /// <summary>
-        /// The menu texts are read from the language dictionary merged at the time of creation.
+        /// The menu texts are read each time the menu opens, so they follow a language change.
         /// </summary>
         public SystemTray()
         {
             var menu = new ContextMenuStrip();
-            menu.Items.Add(FindString("Menu_Tray_Open"), null, (s, e) => ResumeWindowRequested?.Invoke());
-            menu.Items.Add(FindString("Menu_Tray_Exit"), null, (s, e) => CloseWindowRequested?.Invoke());
+            var openItem = menu.Items.Add(string.Empty, null, (s, e) => ResumeWindowRequested?.Invoke());
+            var exitItem = menu.Items.Add(string.Empty, null, (s, e) => CloseWindowRequested?.Invoke());
+            menu.Opening += (s, e) =>
+            {
+                openItem.Text = FindString("Menu_Tray_Open");
+                exitItem.Text = FindString("Menu_Tray_Exit");
+            };
 
             notifyIcon = new NotifyIcon();
             notifyIcon.Icon = Icon.ExtractAssociatedIcon(Assembly.GetEntryAssembly().Location);

@@ -28,10 +28,7 @@ namespace TordaVan.UserControls
         {
             if (CheckBox_DisableGuide.IsChecked == true)
             {
-                var configManager = DriverInstance.getInstance().configManager;
-                var tempConfig = configManager.jsonTempConfig;
-                tempConfig.DisableMainGuide = 1;
-                configManager.jsonTempConfig = tempConfig;
+                DriverInstance.getInstance().configManager.jsonTempConfigAutoSave.Update(x => x.DisableMainGuide = 1);
             }
             RequestRemoval?.Invoke(this, EventArgs.Empty);
         }

@@ -1,8 +1,3 @@
-using System.Runtime.CompilerServices;
-
-// The tests under Mono use the internal magic voice classes.
-[assembly: InternalsVisibleTo("TordaVan.Tests")]
-
 namespace TordaVan.EffectControls.MagicVoice2
 {
     /// <summary>
