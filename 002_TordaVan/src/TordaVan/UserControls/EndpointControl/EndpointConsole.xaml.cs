@@ -183,7 +183,7 @@ namespace TordaVan.UserControls.EndpointControl
                 // Speaker Shifter needs both the 108D handle and its license; if either is
                 // missing, nothing is sent.
                 XearSDK.GetProperty(_devInfo.audEndptUID, "Enable_SS_LFX", out value, out cmErr);
-                DriverInstance.getInstance().SetHIDStatus(devInfo.ZalreRelHIDObj, "Enable_SS_LFX",
+                DriverInstance.getInstance().SetHIDStatus(devInfo.ZalreRel108DHIDObj, "Enable_SS_LFX",
                                                           (byte)value);
             }
         }
