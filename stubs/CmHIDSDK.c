@@ -48,8 +48,8 @@ typedef struct {
 
 /* the HID side of the CmXearSDK stand-in's default USB device */
 static const char *g_default =
-    "USB\\VID_0D8C&PID_0016\\5&2C6F1A3B&0&2 0D8C 0016 0106 XL 3,4,5 0 0\n"
-    "USB\\VID_0D8C&PID_0016\\5&2C6F1A3B&0&2 0D8C 0016 0106 H - 80 2\n";
+    "USB\\VID_0D8C&PID_0337\\5&2C6F1A3B&0&2 0D8C 0337 0106 XL 3,4,5 0 0\n"
+    "USB\\VID_0D8C&PID_0337\\5&2C6F1A3B&0&2 0D8C 0337 0106 H - 80 2\n";
 static Endpoint *g_eps;
 static int g_count, g_inited;
 static DataCb g_data;

@@ -53,7 +53,7 @@ typedef struct {
 
 static const char *defaultEndpoints =
     "DataFlow=0;JackType=6;DisplayName=Headphones;ControllerDisplayName=USB Audio Device;"
-    "USBVendorID=0x0D8C;USBProductID=0x0016;USBDeviceInstanceID=USB\\VID_0D8C&PID_0016\\5&2C6F1A3B&0&2;"
+    "USBVendorID=0x0D8C;USBProductID=0x0337;USBDeviceInstanceID=USB\\VID_0D8C&PID_0337\\5&2C6F1A3B&0&2;"
     "USBRevisionNumber=1.06;DriverVersion=1.0.0.8;ChannelCount=2;VerboseName=CMA196;"
     "LicenseCategory=0,1,2,3,12,17,19;Bits=16,24;Rates=48000,44100,96000;Level=0.6;"
     "AudioSessions=System Sounds,Media Player;MutingState=0;SystemEffectsControl=1;Enable_EQ_LFX=0;"
@@ -62,7 +62,7 @@ static const char *defaultEndpoints =
     "HeadTracking_Reverb_Enable=0;HeadTracking_OrientationYaw=180;HeadTracking_OrientationPitch=180;"
     "HeadTracking_OrientationRoll=180;HeadTracking_AutoReset_DetectTime=0\n"
     "DataFlow=1;JackType=10;DisplayName=Microphone;ControllerDisplayName=USB Audio Device;"
-    "USBVendorID=0x0D8C;USBProductID=0x0016;USBDeviceInstanceID=USB\\VID_0D8C&PID_0016\\5&2C6F1A3B&0&2;"
+    "USBVendorID=0x0D8C;USBProductID=0x0337;USBDeviceInstanceID=USB\\VID_0D8C&PID_0337\\5&2C6F1A3B&0&2;"
     "USBRevisionNumber=1.06;DriverVersion=1.0.0.8;ChannelCount=1;VerboseName=6646X1;"
     "LicenseCategory=0,6,7,13,14,15,16,17,18;Bits=16;Rates=48000,44100,16000;Level=0.3;"
     "AudioSessions=Voice Recorder;MutingState=0;SystemEffectsControl=1;Enable_EQ_LFX=0;Enable_ECHO_LFX=0;"

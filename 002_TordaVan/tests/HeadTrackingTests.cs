@@ -29,32 +29,14 @@ namespace TordaVan.Tests
         }
 
         [Fact]
-        public void PipeServer_TrackerLinesArriveAsMessages()
-        {
-            var server = new HeadTrackingPipeServer();
-            var messages = new BlockingCollection<string>();
-            server.MessageReceived += (s, m) => messages.Add(m);
-            server.Start("hid", 0x0D8C, 0x0337);
-            try
-            {
-                Send("HeadTracking_0D8C_0337", 5000, "HeadTracking,Angles,10.5,-3,0", "HeadTracking,Calibration,done");
-                Assert.Equal("HeadTracking,Angles,10.5,-3,0", Next(messages));
-                Assert.Equal("HeadTracking,Calibration,done", Next(messages));
-            }
-            finally
-            {
-                server.Stop();
-            }
-        }
-
-        [Fact]
-        public void PipeServer_StopEndsItAndASecondStartServesAgain()
+        public void PipeServer_TrackerLinesArrive_StopEndsIt_ASecondStartServesAgain()
         {
             var server = new HeadTrackingPipeServer();
             var messages = new BlockingCollection<string>();
             server.MessageReceived += (s, m) => messages.Add(m);
             server.Start("hid", 0x0A0B, 0x00C1);
-            Send("HeadTracking_0A0B_00C1", 5000, "first");
+            Send("HeadTracking_0A0B_00C1", 5000, "HeadTracking,Angles,10.5,-3,0", "first");
+            Assert.Equal("HeadTracking,Angles,10.5,-3,0", Next(messages));
             Assert.Equal("first", Next(messages));
 
             server.Stop();

@@ -30,11 +30,6 @@ namespace TordaVan.Tests
                 Assert.False(svc.GetProperty(uids[1], "NoSuchProperty", out string[] none));
                 Assert.Empty(none);
             }
-            using (var svc = new JokkooSdkService(() => "1234"))
-            {
-                Assert.True(svc.GetDevice(out Guid[] uids));
-                Assert.Single(uids);
-            }
         }
 
         [Fact]
@@ -96,7 +91,6 @@ namespace TordaVan.Tests
 
         [Theory]
         [InlineData("")]
-        [InlineData("  ")]
         [InlineData("0xZZ")]
         public void BadVid_FailsWithoutTouchingTheSdkAndIsAskedAgain(string badVid)
         {

@@ -240,9 +240,6 @@ namespace TordaVan.ControlWindow.Content
                         {
                             Console.WriteLine("Found UserControl, Refresh it.");
                             control?.RefreshAllControls();
-                            // Only the first control listing propName is refreshed. Return ends
-                            // the lambda, so later controls with the same name are not refreshed.
-                            return;
                         }
                     }
                 }

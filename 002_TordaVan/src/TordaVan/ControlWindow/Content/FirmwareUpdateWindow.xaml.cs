@@ -24,8 +24,6 @@ namespace TordaVan.ControlWindow.Content
         /// </summary>
         private HIDSDK.fp_FirmwareProgress progressCallback;
 
-        private bool isUpdating = false;
-
         /// <summary>
         /// 韌體更新視窗：選擇韌體檔，經 HID SDK 下載到符合 FWVid/FWPid 的裝置。
         /// </summary>
@@ -73,17 +71,7 @@ namespace TordaVan.ControlWindow.Content
 
         private async void Button_Update_Click(object sender, RoutedEventArgs e)
         {
-            byte[] image;
-            try
-            {
-                image = File.ReadAllBytes(TextBox_File.Text);
-            }
-            catch (Exception ex)
-            {
-                TextBlock_Status.Text = string.Format(this.FindResource("Text_FWUpdate_ReadFailed").ToString(), ex.Message);
-                return;
-            }
-
+            byte[] image = File.ReadAllBytes(TextBox_File.Text);
             SetUpdating(true);
             ProgressBar_Download.Value = 0;
             TextBlock_Status.Text = this.FindResource("Text_FWUpdate_Updating").ToString();
@@ -107,19 +95,13 @@ namespace TordaVan.ControlWindow.Content
         }
 
         /// <summary>
-        /// While the image is sent, nothing else can be started and the window stays open.
+        /// While the image is sent, nothing else can be started.
         /// </summary>
         private void SetUpdating(bool updating)
         {
-            isUpdating = updating;
             Button_Browse.IsEnabled = !updating;
             Button_Update.IsEnabled = !updating;
             Button_Close.IsEnabled = !updating;
-        }
-
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
-        {
-            e.Cancel = isUpdating;
         }
 
         private void Button_Close_Click(object sender, RoutedEventArgs e)

@@ -286,13 +286,13 @@ namespace TordaVan.EffectControls.HeadTracking
             bool show = false;
             if (Environment.TickCount - Driver.DriverInstance.getInstance().lastHIDTime > 3000)
             {
-                if (ucWarningDialog.Visibility == Visibility.Visible)
+                if (this.Dispatcher.Invoke(() => ucWarningDialog.Visibility) == Visibility.Visible)
                     return;
                 show = true;
             }
             else
             {
-                if (ucWarningDialog.Visibility == Visibility.Hidden)
+                if (this.Dispatcher.Invoke(() => ucWarningDialog.Visibility) == Visibility.Hidden)
                 {
                     return;
                 }

@@ -58,7 +58,10 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
         private void CheckBox_Switch_Click(object sender, RoutedEventArgs e)
         {
             CmErr err;
-            XearSDK.SetProperty(AudioEndpointUID, PropertyName(), CheckBox_Switch.IsChecked == true ? 1 : 0, out err);
+            int value = CheckBox_Switch.IsChecked == true ? 1 : 0;
+            XearSDK.SetProperty(AudioEndpointUID, PropertyName(), value, out err);
+            // The HID device keeps its own copy of the switch, as the effect settings window does.
+            DriverInstance.getInstance().SetHIDStatus(AudioEndpointUID, PropertyName(), (byte)value);
         }
     }
 }

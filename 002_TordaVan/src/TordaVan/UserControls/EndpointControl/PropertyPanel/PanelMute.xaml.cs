@@ -26,7 +26,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
         void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-
+            UpdateUI();
         }
 
         void UserControl_Unloaded(object sender, RoutedEventArgs e)
