@@ -14,15 +14,15 @@ using static TordaVan.Driver.XearSDK;
 namespace TordaVan.Tests
 {
     /// <summary>
-    /// DriverInstance over the CmXearSDK and CmHIDSDK stand-ins (their default devices: one USB
-    /// device with a render and a capture endpoint, a Xear HID endpoint and a head tracker).
-    /// </summary>
-    /// <summary>
     /// Runs alone: other tests expect the CmXearSDK stand-in afresh after their Deinitialize.
     /// </summary>
     [CollectionDefinition("CmXearSDK alone", DisableParallelization = true)]
     public class CmXearSDKAloneCollection { }
 
+    /// <summary>
+    /// DriverInstance over the CmXearSDK and CmHIDSDK stand-ins (their default devices: one USB
+    /// device with a render and a capture endpoint, a Xear HID endpoint and a head tracker).
+    /// </summary>
     [Collection("CmXearSDK alone")]
     public class DriverInstanceTests : IDisposable
     {
