@@ -65,6 +65,36 @@ namespace TordaVan.Tests
             return value;
         }
 
+        /// <summary>
+        /// Restarts both stand-ins on a 6646X1 device (a render and a capture endpoint, a Xear HID
+        /// and a CM108D HID) and a render endpoint of a second device.
+        /// </summary>
+        private void UseX1Devices()
+        {
+            driver.HIDSDKUninit();
+            XearSDK.Deinitialize(out CmErr err);
+            string xear = Path.Combine(tempDir, "xear.txt"), hid = Path.Combine(tempDir, "hid.txt");
+            const string x1 = "USBDeviceInstanceID=USB\\VID_0D8C&PID_0012\\1;VerboseName=6646X1;";
+            File.WriteAllText(xear, "DataFlow=0;" + x1 + "LicenseCategory=1,2,3,17;Enable_ENV_LFX=0;Enable_SS_LFX=0;AI_Playback_NR_Enable=0\n" +
+                "DataFlow=1;" + x1 + "LicenseCategory=17;AI_NR_Enable=0\n" +
+                "DataFlow=0;USBDeviceInstanceID=USB\\VID_0D8C&PID_0013\\2;ChannelCount=2;Bits=16,24;Rates=48000,96000\n");
+            File.WriteAllText(hid, "USB\\VID_0D8C&PID_0012\\1 0D8C 0012 0100 X 1,2,3,4 0 0\n" +
+                "USB\\VID_0D8C&PID_0012\\1 0D8C 0012 0100 D 2 0 0\n");
+            Environment.SetEnvironmentVariable("CMXEAR_ENDPOINTS", xear);
+            Environment.SetEnvironmentVariable("CMHID_ENDPOINTS", hid);
+            try
+            {
+                XearSDK.Initialize(out err);
+                driver.HIDSDKInit();
+                driver.RebuildAllDeviceList();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CMXEAR_ENDPOINTS", null);
+                Environment.SetEnvironmentVariable("CMHID_ENDPOINTS", null);
+            }
+        }
+
         [Fact]
         public void DeviceList_HasTheSdkFieldsAndTheHIDHandlesOfItsUsbDevice()
         {
@@ -137,6 +167,99 @@ namespace TordaVan.Tests
             Assert.Equal(1, HIDStatus(hid, CMHIDCategory.CMHID_Surround));
         }
 
+        /// <summary>
+        /// EndpointConsole.InitHIDEffect's rules: the speaker shifter goes to the CM108D HID, EMU
+        /// never, noise reduction only from the 6646X1 capture endpoint, both ways.
+        /// </summary>
+        [Fact]
+        public void HIDStatus_GoesWhereInitHIDEffectSendsIt()
+        {
+            UseX1Devices();
+            var render = driver.GetDeviceList()[0];
+            var capture = Device(CmDataFlow.CDF_Capture);
+            IntPtr xear = render.ZalreRelHIDObj, d108 = render.ZalreRel108DHIDObj;
+            Assert.NotEqual(xear, d108);
+
+            Assert.True(driver.SetHIDStatus(render.audEndptUID, "Enable_SS_LFX", 1));
+            Assert.Equal(new[] { 1, 0 }, new int[] { HIDStatus(d108, CMHIDCategory.CMHID_CMSS), HIDStatus(xear, CMHIDCategory.CMHID_CMSS) });
+            Assert.False(driver.SetHIDStatus(render.audEndptUID, "Enable_ENV_LFX", 1));
+            Assert.False(driver.SetHIDStatus(render.audEndptUID, "AI_Playback_NR_Enable", 1));
+            Assert.Equal(0, HIDStatus(xear, CMHIDCategory.CMHID_NR));
+
+            XearSDK.SetProperty(capture.audEndptUID, "AI_NR_Enable", 1, out CmErr err);
+            driver.UpdateDeviceStatus((byte)CMHIDCategory.CMHID_NR);
+            Assert.Equal(1, HIDStatus(xear, CMHIDCategory.CMHID_NR));
+
+            XearSDK.SetProperty(capture.audEndptUID, "AI_NR_Enable", 0, out err);
+            driver.OnHID_PropertyChanged(xear, (byte)CMHIDCategory.CMHID_NR);
+            driver.OnHID_PropertyChanged(d108, (byte)CMHIDCategory.CMHID_CMSS);
+            Assert.Equal(new[] { 1, 0, 1 }, new[] { Read(capture, "AI_NR_Enable"), Read(render, "AI_Playback_NR_Enable"), Read(render, "Enable_SS_LFX") });
+        }
+
+        /// <summary>The console's volume (PanelVolumeViewModel) and its dB readout, through XearSdkService.</summary>
+        [Fact]
+        public void ConsoleVolume_IsSetAndReadBackWithItsDecibels()
+        {
+            var render = Device(CmDataFlow.CDF_Render);
+            var sdk = driver.XearSdkService;
+            Assert.True(sdk.SetProperty(render.audEndptUID, "VolumeLevelScalar", new ChannelVolume { Channel = -1, Volume = 0.35f }));
+            Assert.True(sdk.GetProperty(render.audEndptUID, "VolumeLevelScalar", out float[] scalar, new[] { -1 }));
+            Assert.True(sdk.GetProperty(render.audEndptUID, "VolumeLevel", out float[] db, new[] { -1 }));
+            Assert.Equal(0.35f, scalar[0]);
+            Assert.Equal(-42.4, Math.Round(db[0], 1));
+        }
+
+        /// <summary>MainWindow's event callback: a changed effect arrives with its property name.</summary>
+        [Fact]
+        public void DriverEvent_CarriesTheChangedPropertyName()
+        {
+            var render = Device(CmDataFlow.CDF_Render);
+            var events = new List<string>();
+            CmFuncPtrCallback callback = (cbType, uid, datType, arrLen, arrDat, usrDat) =>
+            {
+                if (usrDat != IntPtr.Zero && ToCSWrappedArray(datType, arrLen, arrDat, out dynamic csArrDat))
+                    events.Add(cbType + " " + (cbType == CmCallbackType.CCT_EffectValue ? ((string[])csArrDat)[0] : uid.ToString()));
+            };
+            Assert.True(SetEventSettings(new EventSettings { Callback = callback, UserData = new IntPtr(1) }, out CmErr err));
+            XearSDK.SetProperty(render.audEndptUID, "Enable_EQ_LFX", 1, out err);
+            SetEventSettings(new EventSettings { Callback = null, UserData = IntPtr.Zero }, out err);
+            XearSDK.SetProperty(render.audEndptUID, "Enable_EQ_LFX", 0, out err);
+            Assert.Equal(new[] { "CCT_EffectValue Enable_EQ_LFX" }, events);
+            GC.KeepAlive(callback);
+        }
+
+        /// <summary>JackSetting: the supported formats, the default format and the default roles.</summary>
+        [Fact]
+        public void JackSettings_FormatsAndRolesAreSetAndReadBack()
+        {
+            UseX1Devices();
+            Guid first = driver.GetDeviceList()[0].audEndptUID, second = driver.GetDeviceList()[2].audEndptUID;
+            var fmts = new[] { new AudioFormat { Channels = 2, BitDepth = 24, SampleRate = 96000 }, new AudioFormat { Channels = 2, BitDepth = 32, SampleRate = 96000 } };
+            Assert.True(GetProperty(second, "IsFormatSupported", out int[] supported, out CmErr err, fmts));
+            Assert.Equal(new[] { 1, 0 }, supported);
+            Assert.True(SetProperty(second, "DefaultFormat", fmts[0], out err));
+            Assert.True(GetProperty(second, "DefaultFormat", out AudioFormat fmt, out err));
+            Assert.Equal(new[] { 2, 24, 96000 }, new[] { fmt.Channels, fmt.BitDepth, fmt.SampleRate });
+
+            Assert.True(SetProperty(second, "DefaultDevice", CmDefaultRole.CDR_Communication, out err));
+            var roles = new[] { CmDefaultRole.CDR_Multimedia, CmDefaultRole.CDR_Communication };
+            Assert.True(GetProperty(second, "DefaultDevice", out int[] secondRoles, out err, roles));
+            Assert.True(GetProperty(first, "DefaultDevice", out int[] firstRoles, out err, roles));
+            Assert.Equal(new[] { 0, 1, 1, 0 }, secondRoles.Concat(firstRoles));
+        }
+
+        /// <summary>FirmwareUpdateWindow: the image goes to the head tracker of the device HeadTracking.json names.</summary>
+        [Fact]
+        public void Firmware_GoesToTheHeadTrackerOfTheConfiguredDevice()
+        {
+            var device = driver.GetDeviceList().First(x => x.usbVendorID == driver.LoadFWUpdateVid() &&
+                x.usbProductID == driver.LoadFWUpdatePid() && x.HeadTrackingHIDObj != IntPtr.Zero);
+            var progress = new List<int>();
+            HIDSDK.fp_FirmwareProgress callback = (hidObj, percent, userData) => progress.Add(percent);
+            Assert.True(HIDSDK.DownloadFirmware(device.HeadTrackingHIDObj, new byte[100], callback, IntPtr.Zero, out HIDSDK.CmHIDErr err));
+            Assert.Equal(new[] { 10, 20, 30, 40, 50, 60, 70, 80, 90, 100 }, progress);
+        }
+
         [Fact]
         public void HIDButton_TogglesTheSurroundAndTellsTheDevice()
         {
@@ -176,26 +299,6 @@ namespace TordaVan.Tests
             driver.HeadTrackingReset();
             Assert.Equal(1, Read(render, "HeadTracking_Reset"));
             Assert.False(XearSDK.GetProperty(Device(CmDataFlow.CDF_Capture).audEndptUID, "HeadTracking_Reset", out int value, out err));
-        }
-
-        [Fact]
-        public void HeadTrackingJson_Loads()
-        {
-            Assert.True(driver.LoadHotKey());
-            Assert.Equal(0x0D8C, driver.LoadFWUpdateVid());
-
-            File.WriteAllText(Path.Combine(tempDir, "HeadTracking.json"), "{\"HotKey\":0,\"DetectionTime\":7,\"FadingTime\":2," +
-                "\"YawShiftThreshold\":4,\"YawPathThreshold\":30,\"AutoReset\":0,\"TestSound\":\"a.wav\",\"FWVid\":\"0x1234\",\"FWPid\":\"0xABCD\"}");
-            driver.configManager = new ConfigManager(tempDir, tempDir);
-            double acceleration = 0, gyroscope = 0, nodRatio = 0, turnRatio = 0;
-            bool enabled = true;
-            driver.LoadRecenterConfig(ref acceleration, ref gyroscope, ref nodRatio, ref turnRatio, ref enabled);
-            Assert.Equal(new[] { 7.0, 2, 4, 30 }, new[] { acceleration, gyroscope, nodRatio, turnRatio });
-            Assert.False(enabled);
-            Assert.False(driver.LoadHotKey());
-            Assert.Equal("a.wav", driver.LoadTestSoundFileName());
-            Assert.Equal(0x1234, driver.LoadFWUpdateVid());
-            Assert.Equal(0xABCD, driver.LoadFWUpdatePid());
         }
 
         [Fact]

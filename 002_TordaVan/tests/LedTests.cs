@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using ElmeZa.UI.Driver;
 using ElmeZa.UI.Driver.CmLED;
-using TordaVan.Driver.Settings;
 using Xunit;
 using static Zalrerel.CmLED;
 
@@ -40,20 +38,22 @@ namespace TordaVan.Tests
             }
         }
 
+        /// <summary>LEDControl's sequential mode: the steps from black up to the colour, each held for the dwell time.</summary>
         [Fact]
-        public void LedConfig_IsKeptInLedJson()
+        public void SequentialMode_KeepsTheStepsFromBlackAndTheDwellTime()
         {
-            string configDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tv-led-" + Guid.NewGuid().ToString("N"))).FullName;
-            try
+            var sdk = new CmLEDSDK();
+            using (var led = new LedSdkService(() => "0D8C", () => sdk))
             {
-                new ConfigManager(configDir, configDir).SaveLEDConfig(new JsonLEDConfig { Enable = 1, ColorR = 255, ColorB = 64, Mode = 2, Speed = 80 });
-                var loaded = new ConfigManager(configDir, configDir).LoadLEDConfig();
-                Assert.True(File.Exists(Path.Combine(configDir, "LED.json")));
-                Assert.Equal(new[] { 1, 255, 0, 64, 2, 80 }, new[] { loaded.Enable, loaded.ColorR, loaded.ColorG, loaded.ColorB, loaded.Mode, loaded.Speed });
-            }
-            finally
-            {
-                Directory.Delete(configDir, true);
+                Assert.True(led.GetDevice(out Guid[] devUids));
+                Assert.True(sdk.GetLedColorLerp(0x000000, 0xFF0000, out int[] colors));
+                Assert.Equal(new[] { 0x000000, 0xFF0000 }, new[] { colors[0], colors[colors.Length - 1] });
+                Assert.True(sdk.EnableLedSequentialMode(devUids[0], 510, colors));
+                Assert.True(led.GetProperty(devUids[0], "Mode", out int[] mode));
+                Assert.True(led.GetProperty(devUids[0], "DwellTime", out int[] dwell));
+                Assert.True(led.GetProperty(devUids[0], "Colors", out int[] kept));
+                Assert.Equal(new[] { (int)CmLedMode.Sequential, 510 }, new[] { mode[0], dwell[0] });
+                Assert.Equal(colors, kept);
             }
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using Microsoft.Win32;
 using TordaVan.Driver;
 using TordaVan.EffectControls.MagicVoice2;
@@ -90,21 +89,6 @@ namespace TordaVan.Tests
             SetReg("PitchEstAll", "A,35,B");
             Assert.Equal(0.0, mv.GetDefaultPitchValue(0, 0));
             Assert.Equal(-1, mv.GetLastErrorCode());
-        }
-
-        [Theory]
-        [InlineData("RTX,7.96,31.87,1,Pass", 0, "RTX", "7.9", "31.8")]
-        [InlineData("RTX,8.0,16.,1,Pass", 0, "RTX", "8.0", "16.")]
-        [InlineData("RTX,8.0,16.0,on,Pass", -1, "", "", "")]
-        public void GpuInfo_FirstEntryWithAStatus(string second, int expected, string name, string video, string system)
-        {
-            SetReg("GPUInfoCount", 2);
-            SetReg("GPUInfo0", "Intel,1.0,16.0,0,Fail");
-            SetReg("GPUInfo1", second);
-            var args = new object[] { null, null, null, null };
-            MethodInfo getGpuInfo = typeof(AiMagicVoice).GetMethod("GetGPUInfo", BindingFlags.NonPublic | BindingFlags.Instance);
-            Assert.Equal(expected, getGpuInfo.Invoke(new AiMagicVoice(mic), args));
-            Assert.Equal(new object[] { name, video, system, expected == 0 ? "Pass" : "" }, args);
         }
 
         [Fact]

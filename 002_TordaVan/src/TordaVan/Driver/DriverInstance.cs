@@ -324,12 +324,41 @@ namespace TordaVan.Driver
         }
 
         /// <summary>
-        /// Sends the value to the Xear HID endpoint of the audio endpoint, if it has one.
+        /// Sends the value to the HID endpoint that takes this effect of the audio endpoint (HIDOf).
         /// </summary>
         public bool SetHIDStatus(Guid audEndptUID, string propertyName, byte value)
         {
             var dev = deviceList.Find(x => x.audEndptUID == audEndptUID);
-            return dev != null && dev.ZalreRelHIDObj != IntPtr.Zero && SetHIDStatus(dev.ZalreRelHIDObj, propertyName, value);
+            if (dev == null)
+                return false;
+            foreach (var item in hidCategoryLicense)
+            {
+                IntPtr hidObj = HIDOf(dev, item.Key);
+                if (hidObj != IntPtr.Zero && propertyName == EffectProperty.GetEnableName(item.Value, dev.dataFlow))
+                    return SetStatus(hidObj, item.Key, value, out CmHIDErr err);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The HID endpoint that takes the audio endpoint's status of a HID category, by the rules of
+        /// EndpointConsole.InitHIDEffect (IntPtr.Zero for none): the licence is needed; the speaker
+        /// shifter (CMSS) goes to the CM108D HID; the Xear HID takes only the categories it lists,
+        /// never EMU, and noise reduction only from a 6646X1 capture or a CMA196 render endpoint.
+        /// </summary>
+        private IntPtr HIDOf(JackDeviceInfo dev, CMHIDCategory category)
+        {
+            if (!hidCategoryLicense.TryGetValue(category, out CmLicenseCategory licence) || !dev.licenseCategoryList.Contains(licence))
+                return IntPtr.Zero;
+            if (category == CMHIDCategory.CMHID_CMSS)
+                return dev.ZalreRel108DHIDObj;
+            if (category == CMHIDCategory.CMHID_EMU || !GetSupportedList(dev.ZalreRelHIDObj).Contains((byte)category))
+                return IntPtr.Zero;
+            if (category == CMHIDCategory.CMHID_NR &&
+                !(dev.string50 == "6646X1" && dev.dataFlow == CmDataFlow.CDF_Capture) &&
+                !(dev.string50 == "CMA196" && dev.dataFlow == CmDataFlow.CDF_Render))
+                return IntPtr.Zero;
+            return dev.ZalreRelHIDObj;
         }
 
         /// <summary>
@@ -342,20 +371,20 @@ namespace TordaVan.Driver
         }
 
         /// <summary>
-        /// Sends the driver's enable value of one HID category to every Xear HID endpoint that
-        /// supports it, for the audio endpoints licensed for it. Unknown categories send nothing.
+        /// Sends the driver's enable value of one HID category of every audio endpoint to the HID
+        /// endpoint that takes it (HIDOf). Unknown categories send nothing.
         /// </summary>
         public void UpdateDeviceStatus(byte category)
         {
             if (!hidCategoryLicense.TryGetValue((CMHIDCategory)category, out CmLicenseCategory licence))
                 return;
-            foreach (var dev in deviceList.Where(x => x.ZalreRelHIDObj != IntPtr.Zero && x.licenseCategoryList.Contains(licence)))
+            foreach (var dev in deviceList)
             {
-                string prop = EffectProperty.GetEnableName(licence, dev.dataFlow);
-                if (GetSupportedList(dev.ZalreRelHIDObj).Contains(category) &&
-                    GetProperty(dev.audEndptUID, prop, out int value, out CmErr err))
+                IntPtr hidObj = HIDOf(dev, (CMHIDCategory)category);
+                if (hidObj != IntPtr.Zero &&
+                    GetProperty(dev.audEndptUID, EffectProperty.GetEnableName(licence, dev.dataFlow), out int value, out CmErr err))
                 {
-                    SetHIDStatus(dev.ZalreRelHIDObj, prop, (byte)value);
+                    SetStatus(hidObj, (CMHIDCategory)category, (byte)value, out CmHIDErr hidErr);
                 }
             }
         }
@@ -373,14 +402,14 @@ namespace TordaVan.Driver
 
         /// <summary>
         /// The HID device changed one category: its status is read from the device and written to
-        /// the enable property of the licensed audio endpoints behind the HID endpoint.
+        /// the enable property of the audio endpoints whose status of it this HID endpoint takes (HIDOf).
         /// </summary>
         public void OnHID_PropertyChanged(IntPtr hidObj, byte category)
         {
             if (!hidCategoryLicense.TryGetValue((CMHIDCategory)category, out CmLicenseCategory licence) ||
                 !GetStatus(hidObj, (CMHIDCategory)category, out byte value, out CmHIDErr hidErr))
                 return;
-            foreach (var dev in DevicesOfHID(hidObj).Where(x => x.licenseCategoryList.Contains(licence)))
+            foreach (var dev in deviceList.Where(x => hidObj != IntPtr.Zero && HIDOf(x, (CMHIDCategory)category) == hidObj))
             {
                 SetProperty(dev.audEndptUID, EffectProperty.GetEnableName(licence, dev.dataFlow), value, out CmErr err);
             }

@@ -101,7 +101,7 @@ namespace TordaVan.Driver.Settings
         {
             return Path.Combine(appConfigPath, fileName);
         }
-        private string GetTempConfigPath(string fileName)
+        public string GetTempConfigPath(string fileName)
         {
             return Path.Combine(appTempPath, fileName);
         }
@@ -367,7 +367,7 @@ namespace TordaVan.Driver.Settings
         /// <summary>
         /// 顏色紅。
         /// </summary>
-        public int ColorR { get; set; } = 0;
+        public int ColorR { get; set; } = 255;
         /// <summary>
         /// 顏色綠。
         /// </summary>

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using TordaVan.Driver;
+using TordaVan.Helpers;
 
 namespace TordaVan.EffectControls.MagicVoice2
 {
@@ -21,6 +23,8 @@ namespace TordaVan.EffectControls.MagicVoice2
         /// </summary>
         private bool isRefreshing = false;
         private DispatcherTimer estimationTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        private DispatcherTimer autoPitchTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        private DispatcherTimer changeTargetTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
 
         private static readonly string[] aiPropertyNames = { "AI_MagicVoice_Enable", "AI_MagicVoice_TargetIndex", "AI_MagicVoice_Pitch", "AI_NR_Enable", "AI_AEC_Enable" };
         private static readonly string[] tradPropertyNames = { "Enable_MAGICVOICE", "MagicVoice_Selection" };
@@ -32,14 +36,17 @@ namespace TordaVan.EffectControls.MagicVoice2
         public List<string> propertyNames { get; set; } = new List<string>();
 
         /// <summary>
-        /// Uses AiMagicVoice when it is available and TradMagicVoice otherwise; the AI's error then
-        /// tells why.
+        /// Uses AiMagicVoice when it is available and TradMagicVoice otherwise; the AI's error, or
+        /// else its failed checks, then tell why.
         /// </summary>
         public MagicVoice2Control(Guid audioEndpointUID) : this(CreateMagicVoice(audioEndpointUID, out AiMagicVoice ai))
         {
             if (aiMagicVoice == null)
             {
-                ShowLastError(ai);
+                if (ai.GetLastErrorCode() != 0)
+                    ShowLastError(ai);
+                else
+                    ShowCheckResults(ai);
             }
         }
 
@@ -50,6 +57,9 @@ namespace TordaVan.EffectControls.MagicVoice2
             aiMagicVoice = magicVoice as AiMagicVoice;
             propertyNames.AddRange((aiMagicVoice != null) ? aiPropertyNames : tradPropertyNames);
             estimationTimer.Tick += EstimationTimer_Tick;
+            autoPitchTimer.Tick += AutoPitchTimer_Tick;
+            changeTargetTimer.Tick += ChangeTargetTimer_Tick;
+            ucWarningDialog.iniFile = new IniFileHelper(DriverInstance.getInstance().configManager.GetTempConfigPath("WarningDialog.ini"));
 
             if (aiMagicVoice != null)
             {
@@ -76,19 +86,32 @@ namespace TordaVan.EffectControls.MagicVoice2
             return ai.IsAvailable() ? (IMagicVoice)ai : new TradMagicVoice(audioEndpointUID);
         }
 
+        /// <summary>
+        /// With auto pitch on, the pitch follows the driver's estimate until it is finished.
+        /// </summary>
         private void MagicVoice2Control_Loaded(object sender, RoutedEventArgs e)
         {
             RefreshAllControls();
+            if (aiMagicVoice != null && aiMagicVoice.GetAutoPitchEnable())
+            {
+                autoPitchTimer.Start();
+            }
         }
 
         /// <summary>
-        /// An estimation still running is stopped with the control.
+        /// An estimation or auto pitch still running is stopped with the control.
         /// </summary>
         private void MagicVoice2Control_Unloaded(object sender, RoutedEventArgs e)
         {
+            changeTargetTimer.Stop();
             if (estimationTimer.IsEnabled)
             {
                 StopEstimation();
+            }
+            if (autoPitchTimer.IsEnabled)
+            {
+                autoPitchTimer.Stop();
+                aiMagicVoice.SetDebugModePropertyDefaultSetting();
             }
         }
 
@@ -124,7 +147,32 @@ namespace TordaVan.EffectControls.MagicVoice2
         {
             if (mv.GetLastErrorCode() != 0)
             {
-                ucWarningDialog.SetErrorDescText(mv.GetLastErrorString());
+                ShowWarning(mv.GetLastErrorString());
+            }
+        }
+
+        /// <summary>
+        /// Names the checks of the AI voice that did not pass (a check passes with 1).
+        /// </summary>
+        private void ShowCheckResults(AiMagicVoice ai)
+        {
+            int cpu = 0, gpu = 0, dummy = 0;
+            ai.GetCheckResults(ref cpu, ref gpu, ref dummy);
+            var failed = new List<string>();
+            if (cpu != 1) failed.Add("CPU");
+            if (gpu != 1) failed.Add("GPU");
+            if (dummy != 1) failed.Add("dummy");
+            ShowWarning(string.Format((string)FindResource("Text_MagicVoice2_CheckFailed"), string.Join(", ", failed)));
+        }
+
+        /// <summary>
+        /// Shown unless the user asked not to see the warning again.
+        /// </summary>
+        private void ShowWarning(string text)
+        {
+            if (ucWarningDialog.iniFile.Read("WarningDialog", "DoNotShowAgain") != "true")
+            {
+                ucWarningDialog.SetErrorDescText(text);
                 ucWarningDialog.Visibility = Visibility.Visible;
             }
         }
@@ -159,7 +207,10 @@ namespace TordaVan.EffectControls.MagicVoice2
                 return;
             }
             magicVoice.SetTarget((MagicVoice2Target)(0x80 | Cmb_Target.SelectedIndex));
-            ApplyDefaultPitch();
+            if (aiMagicVoice != null)
+            {
+                changeTargetTimer.Start();
+            }
             ShowLastError(magicVoice);
         }
 
@@ -180,7 +231,7 @@ namespace TordaVan.EffectControls.MagicVoice2
             {
                 return;
             }
-            aiMagicVoice.SetPitchValue(e.NewValue);
+            aiMagicVoice.SetPitchValue(Math.Round(e.NewValue, 1));
             Label_PitchValue.Content = e.NewValue.ToString("0.0");
         }
 
@@ -230,11 +281,44 @@ namespace TordaVan.EffectControls.MagicVoice2
             ShowLastError(aiMagicVoice);
         }
 
+        /// <summary>
+        /// The target's default pitch is applied once the driver has changed the target.
+        /// </summary>
+        private void ChangeTargetTimer_Tick(object sender, EventArgs e)
+        {
+            if (!aiMagicVoice.IsChangeTargetDone())
+            {
+                return;
+            }
+            changeTargetTimer.Stop();
+            ApplyDefaultPitch();
+        }
+
+        /// <summary>
+        /// The slider follows the auto pitch; once finished, the pitch is kept and the driver
+        /// leaves the auto pitch mode.
+        /// </summary>
+        private void AutoPitchTimer_Tick(object sender, EventArgs e)
+        {
+            bool finished = false;
+            double pitch = Math.Round(aiMagicVoice.GetAutoPitchValue(ref finished), 1);
+            isRefreshing = true;
+            SetPitchSlider(pitch);
+            isRefreshing = false;
+            if (finished)
+            {
+                autoPitchTimer.Stop();
+                aiMagicVoice.SetPitchValue(pitch);
+                aiMagicVoice.SetDebugModePropertyDefaultSetting();
+            }
+        }
+
         private void StopEstimation()
         {
             estimationTimer.Stop();
             Btn_Estimation.IsChecked = false;
             aiMagicVoice.StopPitchEstimation();
+            aiMagicVoice.SetDebugModePropertyDefaultSetting();
         }
     }
 }
