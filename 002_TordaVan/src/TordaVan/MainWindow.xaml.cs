@@ -288,6 +288,7 @@ namespace TordaVan
                     AutoSize();
                 };
                 Panel_GuideControl.Children.Add(mainGuideControl);
+                AutoSize();
             }
         }
 
@@ -1085,7 +1086,7 @@ namespace TordaVan
 
         private void Grid_Main_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.LeftButton == MouseButtonState.Pressed)
+            if (e.LeftButton == MouseButtonState.Pressed && Mouse.Captured == null)
             {
                 // WindowStyle is None, so dragging replaces the title bar. DragMove requires the
                 // left button to be down.

@@ -362,6 +362,7 @@ namespace TordaVan.UserControls.EndpointControl
         /// </summary>
         private void Grid_DragArea_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            if (Button_LEDControl.IsMouseOver) return;
             (sender as Grid).CaptureMouse();
             startPosition = Canvas.GetLeft(this);
             Console.WriteLine(string.Format("startPosition: X:{0}", startPosition));

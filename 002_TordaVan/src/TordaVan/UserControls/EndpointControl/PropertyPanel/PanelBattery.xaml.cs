@@ -39,6 +39,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
             {
                 isShow = false;
             }
+            resetTimerMonitorBattery(isShow);
 
 
             this.Dispatcher.BeginInvoke((Action)(() => 
@@ -56,6 +57,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
         void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            resetTimerMonitorBattery(false);
         }
 
         void resetTimerMonitorBattery(bool monitor, int updateInterval = 10000)
