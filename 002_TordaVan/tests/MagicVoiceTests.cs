@@ -14,6 +14,7 @@ namespace TordaVan.Tests
     /// Magic voice and recording effect over the CmXearSDK stand-in's capture endpoint and the
     /// RVC registry key (Mono keeps HKCU under ~/.mono/registry).
     /// </summary>
+    [Collection("CmXearSDK alone")]
     public class MagicVoiceTests : IDisposable
     {
         private const string RvcKey = @"Software\ZalreRel\RVC\";
@@ -152,6 +153,9 @@ namespace TordaVan.Tests
             Assert.Equal(MagicVoice2Target.Cartoon, mv.GetTarget());
             XearSDK.SetProperty(mic, "MagicVoice_Selection", 5, out CmErr err);
             Assert.Equal(MagicVoice2Target.None, mv.GetTarget());
+            XearSDK.Deinitialize(out err);                      // one failed read, then reads work again
+            Assert.False(mv.IsAvailable());
+            Assert.True(XearSDK.Initialize(out err));
             Assert.True(mv.IsAvailable());
         }
 

@@ -17,6 +17,7 @@ using TordaVan.Helpers;
 using TordaVan.UserControls;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 using System.Windows.Threading;
 using System.Threading.Tasks;
 using System.ComponentModel;
@@ -131,18 +132,19 @@ namespace TordaVan
         .FirstOrDefault()?.Title;
 
             DriverInstance.getInstance();
-            // On failure, the error is shown and Close is requested, but construction continues to
-            // the next step.
+            // On failure, the error is shown, Close is requested and construction stops there.
             if (Initialize(out CmErr errorCode) == false)
             {
                 MessageBox.Show("SDK Initial fail!", "Error", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
                 Close();
+                return;
             }
 
             if(DriverInstance.getInstance().HIDSDKInit() == false)
             {
                 MessageBox.Show("HIDSDK Initial fail!", "Error", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
                 Close();
+                return;
             }
             
             
@@ -573,6 +575,7 @@ namespace TordaVan
         /// Each call restarts a one-shot 500 ms timer. Three events 200 ms apart give a single
         /// refresh 500 ms after the last one.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void DeviceChangedDebouncer()
         {
             // Delay for Device Removal/Arrival
@@ -590,6 +593,7 @@ namespace TordaVan
             deviceChangedDebouncer.Start();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void RefreshDevice()
         {
             deviceChangedDebouncer?.Stop();
@@ -599,6 +603,7 @@ namespace TordaVan
             AudioEndpointRemovalArrivalCallback();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void DefaultDeviceDebouncer()
         {
             // Delay for OnDefaultDeviceChanged
@@ -614,6 +619,7 @@ namespace TordaVan
             defaultDeviceDebouncer.Start();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void RefreshDefaultDevice()
         {
             defaultDeviceDebouncer?.Stop();

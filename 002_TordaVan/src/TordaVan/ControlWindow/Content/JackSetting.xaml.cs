@@ -161,9 +161,10 @@ namespace TordaVan.ControlWindow.Content
                         if (GetProperty(this.AudioEndpointUID, "IsFormatSupported", out int[] rtnBools, out CmErr err, fmts) && rtnBools[ 0 ] != 0)
                         {
                             var str = $"{Format.BitDepth} bit, {Format.SampleRate} Hz";
-                            // The display string omits channels, so the same text is added once
-                            // per supported channel count.
-                            Combo_Format.Items.Add(str);
+                            // The display string omits channels, so a text already listed for
+                            // another channel count is not added again.
+                            if (!Combo_Format.Items.Contains(str))
+                                Combo_Format.Items.Add(str);
 
                             // v1.1.5.3, 12/26/2023, Specifically to address issues with standard format larger and equal than 6 channels.
                             str = $"{Format.Channels} channel, {Format.BitDepth} bit, {Format.SampleRate} Hz";
@@ -216,12 +217,13 @@ namespace TordaVan.ControlWindow.Content
         private void SetFormat(string SelDeviceFormat)
         {
             // v1.1.5.3, 12/26/2023, Specifically to address issues with standard format larger and equal than 6 channels.
-            foreach ( Tuple<string, int, int, int> Format in FormatTuples ) 
+            GetProperty(this.AudioEndpointUID, "DefaultFormat", out AudioFormat current, out CmErr cmErr);
+            foreach ( Tuple<string, int, int, int> Format in FormatTuples.OrderBy(t => t.Item2 != current.Channels) ) 
             {
                 // The combo text carries no channel count, so this takes the first tuple
-                // containing it. Tuples are stored with channels ascending, so "16 bit, 48000 Hz"
-                // picks "1 channel, 16 bit, 48000 Hz" if mono is supported, otherwise the next
-                // higher supported channel count.
+                // containing it, trying the device's current channel count first. Otherwise
+                // tuples are stored with channels ascending, so "16 bit, 48000 Hz" picks the
+                // lowest supported channel count.
                 if ( Format.Item1.Contains(SelDeviceFormat) )
                 {
                     var CurrFormat = new AudioFormat()

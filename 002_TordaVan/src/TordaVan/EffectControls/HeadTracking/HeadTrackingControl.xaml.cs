@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -81,11 +82,12 @@ namespace TordaVan.EffectControls.HeadTracking
                     {
                         try
                         {
+                            // Angles come with dot decimals whatever the culture.
                             // The cast truncates toward zero: "12.7" gives 12 and "-12.7" gives
                             // -12.
-                            int iYaw = (int)Double.Parse(stokens[2]);
-                            int iPitch = (int)Double.Parse(stokens[3]);
-                            int iRoll = (int)Double.Parse(stokens[4]);
+                            int iYaw = (int)Double.Parse(stokens[2], CultureInfo.InvariantCulture);
+                            int iPitch = (int)Double.Parse(stokens[3], CultureInfo.InvariantCulture);
+                            int iRoll = (int)Double.Parse(stokens[4], CultureInfo.InvariantCulture);
                             this.SetHeadTrackingangleProperties(iYaw, iPitch, iRoll);
                         }
                         catch (Exception)

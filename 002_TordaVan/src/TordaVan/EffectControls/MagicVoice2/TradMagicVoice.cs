@@ -27,7 +27,7 @@ namespace TordaVan.EffectControls.MagicVoice2
         }
         public bool IsAvailable()
         {
-            // The result is discarded. The call is made only so that a failed read sets
+            // The result is discarded. The call is made only so that the read sets or clears
             // lastErrorCode, which decides availability.
             this.IsEnabled();
             if (lastErrorCode == 0)
@@ -51,6 +51,7 @@ namespace TordaVan.EffectControls.MagicVoice2
             if (XearSDK.GetProperty(AudioEndpointUID, propertyName_VelvoniaMagicVoice_Enable, out iEnable, out errorCode))
             {
                 // Only exactly 1 counts as enabled; any other value reads as disabled.
+                lastErrorCode = 0;
                 return (iEnable == 1) ? (true) : (false);
             }
             else

@@ -137,11 +137,11 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
                 }
 
-                // The ratio is truncated to one decimal so the result lands on a whole slider
+                // The ratio is rounded to one decimal so the result lands on a whole slider
                 // step.
-                double scaleTrun = Math.Truncate(scale * 10) / 10;
+                double scaleTrun = Math.Round(scale * 10) / 10;
 
-                int balanceOffset = (int)((1 - scaleTrun) * 10);
+                int balanceOffset = (int)Math.Round((1 - scaleTrun) * 10);
 
                 LogHelper.Debug(string.Format("balanceOffset: {0}", balanceOffset));
 
@@ -264,7 +264,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
                     Left_Right_Volume[0] *= scaleValue;
                 }       
 
-                for (Held = 1; Held <= _channelCount; Held += 2)
+                for (Held = 1; Held < _channelCount; Held += 2)
                 {
                     XearSDK.SetProperty(_endpointUID, "VolumeLevelScalar",
                                         new ChannelVolume { Channel = Held, Volume = Left_Right_Volume[0] }, out cmErr);

@@ -124,8 +124,10 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
         private void CheckBox_EffectSwitch_Click(object sender, RoutedEventArgs e)
         {
             CmErr err;
-            // Writes 1 or 0; an unset IsChecked counts as off.
-            XearSDK.SetProperty(_devInfo.audEndptUID, "SystemEffectsControl", CheckBox_EffectSwitch.IsChecked == true ? 1 : 0, out err);
+            // Writes 1 or 0; an unset IsChecked counts as off. A failed write shows the device's
+            // setting again.
+            if (!XearSDK.SetProperty(_devInfo.audEndptUID, "SystemEffectsControl", CheckBox_EffectSwitch.IsChecked == true ? 1 : 0, out err))
+                RefreshSystemEffectsControl();
         }
 
         private void Button_EffectSetting_Click(object sender, RoutedEventArgs e)

@@ -71,8 +71,10 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
         private void Button_Mute_Click(object sender, RoutedEventArgs e)
         {
             CmErr err;
-            // An unset IsChecked is written as unmuted.
-            XearSDK.SetProperty(_endpointUID, "MutingState", Button_Mute.IsChecked == true ? 1 : 0, out err);
+            // An unset IsChecked is written as unmuted. A failed write shows the device's state
+            // again.
+            if (!XearSDK.SetProperty(_endpointUID, "MutingState", Button_Mute.IsChecked == true ? 1 : 0, out err))
+                UpdateUI();
         }
     }
 }
