@@ -153,7 +153,7 @@ namespace TordaVan
             // userData for both SDKs, and callbacks use it to find this window through HwndSource.
             hWnd = new WindowInteropHelper(mainWindow).EnsureHandle();
             EventCallbackFuncPtr = new CmFuncPtrCallback(EventCallbackDispatcher);
-            HIDEventCallbackFuncPtr = new HIDSDK.fp_NotifyEventHIDData(HIDeventCallback);
+            HIDEventCallbackFuncPtr = new HIDSDK.fp_NotifyEventHIDData(HIDEventCallback);
             LaunchArguments();
         }
 
@@ -631,7 +631,7 @@ namespace TordaVan
         /// Report layout as read here: byte 0 is the report ID and byte 1 the command or subtype.
         /// Bytes 2 and 3 carry the payload, and bytes up to index 4 are read for command reports.
         /// </summary>
-        private void HIDeventCallback(IntPtr sdkObj, IntPtr hidEndpointObj, HIDSDK.CmHIDEventID eventID,
+        private void HIDEventCallback(IntPtr sdkObj, IntPtr hidEndpointObj, HIDSDK.CmHIDEventID eventID,
                 IntPtr data, int dataSize, IntPtr userData)
         {
             if (userData == IntPtr.Zero)
@@ -947,10 +947,10 @@ namespace TordaVan
         public void ShowDevice(bool isShow, Guid audEndptUID)
         {
             // Expects an endpoint that is already in epConsoleList.
-            var deviceInfo = epConsoleList.Find(x => x.devInfo.audEndptUID == audEndptUID);
-            deviceInfo.isShow = isShow;
-            DriverInstance.getInstance().SaveEndpointShow(deviceInfo.devInfo.instanceID,
-                        deviceInfo.isShow);
+            var console = epConsoleList.Find(x => x.devInfo.audEndptUID == audEndptUID);
+            console.isShow = isShow;
+            DriverInstance.getInstance().SaveEndpointShow(console.devInfo.instanceID,
+                        console.isShow);
             RefreshCanvas();
         }
 
