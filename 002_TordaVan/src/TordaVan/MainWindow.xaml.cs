@@ -385,12 +385,11 @@ namespace TordaVan
         /// </summary>
         private EventSettings CreateEventSettings(bool doReg)
         {
-            EventSettings evtSetting = new EventSettings
+            return new EventSettings
             {
                 Callback = doReg ? EventCallbackFuncPtr : null,
                 UserData = doReg ? new WindowInteropHelper(GetWindow(this)).EnsureHandle() : IntPtr.Zero
-        };
-        return evtSetting;
+            };
         }
 
         private void RegisterCallbackFunction()
