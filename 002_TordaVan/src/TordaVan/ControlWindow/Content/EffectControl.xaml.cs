@@ -37,19 +37,19 @@ namespace TordaVan.ControlWindow.Content
             RebuildEffectPanel();
             if (_devInfo.licenseCategoryList.Contains(CmLicenseCategory.CLC_HeadTracking))
             {
-                // The control must be hosted in a SubWindow. In any other window parentWindow1 is
+                // The control must be hosted in a SubWindow. In any other window parentWindow is
                 // null, and reading Top throws.
-                SubWindow parentWindow1 = Window.GetWindow(this) as SubWindow;
+                SubWindow parentWindow = Window.GetWindow(this) as SubWindow;
                 // The cover is inset 2 px from the parent's top, left and right edges. For a
                 // parent at Left 100 with Width 400, the cover sits at Left 102 with Width 396.
                 // Its own height shrinks by 2, so its bottom edge stays put.
-                var cover = new SubWindowTitleCover(parentWindow1)
+                var cover = new SubWindowTitleCover(parentWindow)
                 {
-                    Top = parentWindow1.Top + 2
+                    Top = parentWindow.Top + 2
                 };
                 cover.Height -= 2;
-                cover.Left = parentWindow1.Left + 2;
-                cover.Width = parentWindow1.Width - 4;
+                cover.Left = parentWindow.Left + 2;
+                cover.Width = parentWindow.Width - 4;
                 cover.Show();
             }
         }
