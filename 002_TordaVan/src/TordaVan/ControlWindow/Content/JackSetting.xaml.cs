@@ -104,9 +104,9 @@ namespace TordaVan.ControlWindow.Content
             var DefaultRole = ( CmDefaultRole ) Tag;
 
             // Ensure selected device is default or not
-            CmDefaultRole[] DefaultRole2= { DefaultRole };
+            CmDefaultRole[] DefaultRoles= { DefaultRole };
             // A flag of 1 means the endpoint already holds this role, so nothing is set.
-            if (GetProperty(this.AudioEndpointUID, "DefaultDevice", out int[] rtnBools, out CmErr err, DefaultRole2) && rtnBools[ 0 ] == 1)
+            if (GetProperty(this.AudioEndpointUID, "DefaultDevice", out int[] rtnBools, out CmErr err, DefaultRoles) && rtnBools[ 0 ] == 1)
             {
                 Console.WriteLine("Default device already, Return.");
                 return;
