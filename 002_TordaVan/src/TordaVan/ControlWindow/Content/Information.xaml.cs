@@ -31,7 +31,7 @@ namespace TordaVan.ControlWindow.Content
         {
             var appVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             var filePath = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
-            var sdkVersion = new Version(System.Diagnostics.FileVersionInfo.GetVersionInfo(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Uri.UnescapeDataString(filePath.AbsolutePath.ToString())), "CmXearSDK.dll")).FileVersion);
+            var sdkVersion = new Version(System.Diagnostics.FileVersionInfo.GetVersionInfo(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Uri.UnescapeDataString(filePath.AbsolutePath)), "CmXearSDK.dll")).FileVersion);
             Label_APPVersionNumber.Content = appVersion.ToString();
             Label_SDKVersionNumber.Content = sdkVersion.ToString();
 
@@ -94,8 +94,8 @@ namespace TordaVan.ControlWindow.Content
 
         private void Button_FWUpdate_Click(object sender, RoutedEventArgs e)
         {
-            var mainWin = Window.GetWindow(this);
-            var w = new FirmwareUpdateWindow(mainWin);
+            var hostWindow = Window.GetWindow(this);
+            var w = new FirmwareUpdateWindow(hostWindow);
 
             // Centres the dialog on the main window: an 800 px window and a 400 px dialog give a
             // 200 px margin.
@@ -107,8 +107,8 @@ namespace TordaVan.ControlWindow.Content
             w.ShowDialog();
             // ShowDialog blocks until the dialog closes; the owner is then reactivated so it
             // regains focus.
-            mainWin.Activate();
-            mainWin.Focus();
+            hostWindow.Activate();
+            hostWindow.Focus();
         }
     }
 }
