@@ -88,7 +88,7 @@ namespace TordaVan.EffectControls.HeadTracking
                             int iYaw = (int)Double.Parse(stokens[2], CultureInfo.InvariantCulture);
                             int iPitch = (int)Double.Parse(stokens[3], CultureInfo.InvariantCulture);
                             int iRoll = (int)Double.Parse(stokens[4], CultureInfo.InvariantCulture);
-                            this.SetHeadTrackingangleProperties(iYaw, iPitch, iRoll);
+                            this.SetHeadTrackingAngleProperties(iYaw, iPitch, iRoll);
                         }
                         catch (Exception)
                         {
@@ -121,7 +121,7 @@ namespace TordaVan.EffectControls.HeadTracking
         /// The driver stores each angle offset by 180, so -180..180 becomes 0..360; yaw -90 is
         /// stored as 90. OnRedrawTimeOut subtracts 180 again.
         /// </summary>
-        private void SetHeadTrackingangleProperties(int yaw, int pitch, int roll)
+        private void SetHeadTrackingAngleProperties(int yaw, int pitch, int roll)
         {
             int iValue = 0;
 
@@ -166,13 +166,13 @@ namespace TordaVan.EffectControls.HeadTracking
             double drecenter_acceleration = 10, drecenter_gyroscope = 1, drecenter_nod_ratio = 3,
                      drecenter_turn_ratio = 20;
 
-            bool is_gracenter_enabled = false;
+            bool is_recenter_enabled = false;
 
             Driver.DriverInstance.getInstance().LoadRecenterConfig(ref drecenter_acceleration, ref drecenter_gyroscope, ref drecenter_nod_ratio,
-                                                                  ref drecenter_turn_ratio, ref is_gracenter_enabled);
+                                                                  ref drecenter_turn_ratio, ref is_recenter_enabled);
 
             // When the feature is off, the detect time sent is 0.
-            if (!is_gracenter_enabled)
+            if (!is_recenter_enabled)
                 drecenter_acceleration = 0;
 
             // Truncated: 10.9 becomes 10.
