@@ -241,7 +241,7 @@ namespace TordaVan.EffectControls.HeadTracking
             propertyNames.Add(propertyName_HeadTracking_Reverb);
         }
 
-        private void resetTimerCheck(bool monitor, int updateInterval = 1000)
+        private void resetTimerCheck(bool monitor, int updateInterval = intervalCheckConnect)
         {
             // Halts the old timer before replacing it. A due time of 0 makes the first callback
             // fire at once.
@@ -258,7 +258,7 @@ namespace TordaVan.EffectControls.HeadTracking
             }
         }
 
-        private void resetTimerRedraw(bool monitor, int updateInterval = 40)
+        private void resetTimerRedraw(bool monitor, int updateInterval = intervalRedraw)
         {
             redrawTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
             redrawTimer = null;
