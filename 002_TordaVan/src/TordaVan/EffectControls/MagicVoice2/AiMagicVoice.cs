@@ -9,7 +9,7 @@ using TordaVan.Helpers;
 
 namespace TordaVan.EffectControls.MagicVoice2 {
     class AiMagicVoice : IMagicVoice {
-        Root myDeserializedClass;
+        Root targetVoicesConfig;
 
         const string RVC_REG_SUB_KEY = @"Software\ZalreRel\RVC\";
 
@@ -43,15 +43,15 @@ namespace TordaVan.EffectControls.MagicVoice2 {
             string jsonFilePath = rvcWorkFolder + @"\pretrain_target\TargetVoices.json";
             if (File.Exists(jsonFilePath)){
                 string jsonContent = File.ReadAllText(jsonFilePath);
-                myDeserializedClass = JsonConvert.DeserializeObject<Root>(jsonContent);
-                foreach(TargetVoice tv in myDeserializedClass.TargetVoices)
+                targetVoicesConfig = JsonConvert.DeserializeObject<Root>(jsonContent);
+                foreach(TargetVoice tv in targetVoicesConfig.TargetVoices)
                 {
                     targetVoiceFriendlyNames.Add(tv.friendlyName);
                 }
             }
             else{
                 // Each early return leaves the rest of setup undone. Without the JSON file
-                // myDeserializedClass stays null, so GetTargetVoiceTargetName and
+                // targetVoicesConfig stays null, so GetTargetVoiceTargetName and
                 // GetDefaultPitchValue need a successful load first.
                 lastErrorCode = -991;
                 lastErrorString = "Error: Unable to find TargetVoices.json file in pretrain_target folder!";
@@ -60,7 +60,7 @@ namespace TordaVan.EffectControls.MagicVoice2 {
 
             // At least four targets are required. With fewer, the voice files are not checked and
             // the server is not started.
-            if (myDeserializedClass.TargetVoices.Count < 4)
+            if (targetVoicesConfig.TargetVoices.Count < 4)
             {
                 lastErrorCode = -995;
                 lastErrorString = "TargetVoices.json does Not have 4 targets.";                
@@ -68,7 +68,7 @@ namespace TordaVan.EffectControls.MagicVoice2 {
                 return;
             }
 
-            foreach (TargetVoice tv in myDeserializedClass.TargetVoices){
+            foreach (TargetVoice tv in targetVoicesConfig.TargetVoices){
                 string fullFilePath = rvcWorkFolder + @"\pretrain_target\" + tv.fileName;
                 if (!File.Exists(fullFilePath))
                 {
@@ -112,7 +112,7 @@ namespace TordaVan.EffectControls.MagicVoice2 {
         }
 
         public string GetTargetVoiceTargetName(int index){
-            return myDeserializedClass.TargetVoices[index].targetName;
+            return targetVoicesConfig.TargetVoices[index].targetName;
         }
 
         public int SetTarget(MagicVoice2Target target){
@@ -162,7 +162,7 @@ namespace TordaVan.EffectControls.MagicVoice2 {
                     // "A,35,B,-20" gives 3.5 for A. A repeated name makes Dictionary.Add throw,
                     // and a target missing from the list makes this lookup throw
                     // KeyNotFoundException.
-                    int intEstPitch = dict[myDeserializedClass.TargetVoices[targetVoiceIndex].targetName];
+                    int intEstPitch = dict[targetVoicesConfig.TargetVoices[targetVoiceIndex].targetName];
 
                     lastErrorCode = 0;
                     lastErrorString = "Return default pitch according pitch estimation.";
@@ -177,7 +177,7 @@ namespace TordaVan.EffectControls.MagicVoice2 {
             {
                 lastErrorCode = 0;
                 lastErrorString = "Pitch estimation is Not available, just use default pitch according speaker gender and target gender.";
-                string targetVoiceGender = myDeserializedClass.TargetVoices[targetVoiceIndex].gender;
+                string targetVoiceGender = targetVoicesConfig.TargetVoices[targetVoiceIndex].gender;
 
                 // The shift is +8 for speakerGender 1 with a Female target, -8 for speakerGender 0
                 // with a Male target, and 0 when they match. Any other gender value falls through
