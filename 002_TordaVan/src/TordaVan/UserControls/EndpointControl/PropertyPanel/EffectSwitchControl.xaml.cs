@@ -22,7 +22,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
         void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            RefeshLang();
+            RefreshLang();
             RefreshEffect();
         }
 
@@ -50,7 +50,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
         /// <summary>
         /// The name is the string Text_Effect_&lt;category&gt; of the current language.
         /// </summary>
-        public void RefeshLang()
+        public void RefreshLang()
         {
             Label_Name.Content = TryFindResource("Text_Effect_" + licenseCategoryObj.ToString());
         }

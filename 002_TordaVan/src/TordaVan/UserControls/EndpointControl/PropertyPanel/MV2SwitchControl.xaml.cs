@@ -33,7 +33,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
         void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            RefeshLang();
+            RefreshLang();
             RefreshEffect();
         }
 
@@ -42,7 +42,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
             CheckBox_Switch.IsChecked = MagicVoice.IsEnabled();
         }
 
-        public void RefeshLang()
+        public void RefreshLang()
         {
             Label_Name.Content = FindResource("Text_MagicVoice2");
         }

@@ -105,15 +105,15 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
                     {
                         if (node is EffectSwitchControl)
                         {
-                            (node as EffectSwitchControl).RefeshLang();
+                            (node as EffectSwitchControl).RefreshLang();
                         }
                         else if (node is RecEffectSwitchControl)
                         {
-                            (node as RecEffectSwitchControl).RefeshLang();
+                            (node as RecEffectSwitchControl).RefreshLang();
                         }
                         else if (node is MV2SwitchControl)
                         {
-                            (node as MV2SwitchControl).RefeshLang();
+                            (node as MV2SwitchControl).RefreshLang();
                         }
                     }
                 }
@@ -146,7 +146,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
             if (_devInfo.licenseCategoryList.Count > 1)
             {
-                Rect_EffectPanel_Disbale.Visibility = Visibility.Hidden;
+                Rect_EffectPanel_Disable.Visibility = Visibility.Hidden;
                 _isEffectPanelEnabled = true;
 
                 List<CmLicenseCategory> effectList = new List<CmLicenseCategory>();
@@ -199,7 +199,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
             }
             else
             {
-                Rect_EffectPanel_Disbale.Visibility = Visibility.Visible;
+                Rect_EffectPanel_Disable.Visibility = Visibility.Visible;
                 _isEffectPanelEnabled = false;
             }
         }

@@ -19,7 +19,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
         void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            RefeshLang();
+            RefreshLang();
             RefreshEffect();
         }
 
@@ -28,7 +28,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
             CheckBox_Switch.IsChecked = new RecordingEffectHandler(AudioEndpointUID).IsEnabled();
         }
 
-        public void RefeshLang()
+        public void RefreshLang()
         {
             Label_Name.Content = FindResource("Text_RecordingEffect");
         }
