@@ -117,12 +117,12 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
                 float[] Left_Right_Volume = new float[2];
                 // Left-Right
-                for (int Held = 0; Held < 2; Held++)
+                for (int channel = 0; channel < 2; channel++)
                 {
                     float[] channelVolume;
                     CmErr cmErr;
-                    XearSDK.GetProperty(_endpointUID, "VolumeLevelScalar", out channelVolume, out cmErr, Held);
-                    Left_Right_Volume[Held] = channelVolume[0];
+                    XearSDK.GetProperty(_endpointUID, "VolumeLevelScalar", out channelVolume, out cmErr, channel);
+                    Left_Right_Volume[channel] = channelVolume[0];
                 }
 
                 
@@ -139,9 +139,9 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
                 // The ratio is rounded to one decimal so the result lands on a whole slider
                 // step.
-                double scaleTrun = Math.Round(scale * 10) / 10;
+                double scaleRounded = Math.Round(scale * 10) / 10;
 
-                int balanceOffset = (int)Math.Round((1 - scaleTrun) * 10);
+                int balanceOffset = (int)Math.Round((1 - scaleRounded) * 10);
 
                 LogHelper.Debug(string.Format("balanceOffset: {0}", balanceOffset));
 
@@ -239,15 +239,15 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
         {
             LogHelper.Trace("");
 
-            int Held = -1;
-            float[] Left_Right_Volume;
+            int channel = -1;
+            float[] level;
             CmErr cmErr;
-            XearSDK.GetProperty(_endpointUID, "VolumeLevelScalar", out Left_Right_Volume, out cmErr, Held);
+            XearSDK.GetProperty(_endpointUID, "VolumeLevelScalar", out level, out cmErr, channel);
 
-            for (Held = 0; Held < _channelCount; Held++)
+            for (channel = 0; channel < _channelCount; channel++)
             {
                 XearSDK.SetProperty(_endpointUID, "VolumeLevelScalar",
-                                    new ChannelVolume { Channel = Held, Volume = Left_Right_Volume[0] }, out cmErr);
+                                    new ChannelVolume { Channel = channel, Volume = level[0] }, out cmErr);
             }
 
             if (_balanceValue < 10)
@@ -256,18 +256,18 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
                 if (_balanceValue == 0)
                 {
-                    Left_Right_Volume[0] = 0.0f;
+                    level[0] = 0.0f;
                 }
                 else
                 {
                     scaleValue = _balanceValue / 10.0f;
-                    Left_Right_Volume[0] *= scaleValue;
+                    level[0] *= scaleValue;
                 }       
 
-                for (Held = 1; Held < _channelCount; Held += 2)
+                for (channel = 1; channel < _channelCount; channel += 2)
                 {
                     XearSDK.SetProperty(_endpointUID, "VolumeLevelScalar",
-                                        new ChannelVolume { Channel = Held, Volume = Left_Right_Volume[0] }, out cmErr);
+                                        new ChannelVolume { Channel = channel, Volume = level[0] }, out cmErr);
                 }
             }
             else if (_balanceValue > 10)
@@ -276,19 +276,19 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
                 if (_balanceValue == 20)
                 {
-                    Left_Right_Volume[0] = 0.0f;
+                    level[0] = 0.0f;
                 }
                 else
                 {
                     scaleValue = (20 - _balanceValue) / 10.0f;
-                    Left_Right_Volume[0] *= scaleValue;
+                    level[0] *= scaleValue;
                 }
 
 
-                for (Held = 0; Held <= _channelCount - 1; Held += 2)
+                for (channel = 0; channel <= _channelCount - 1; channel += 2)
                 {
                     XearSDK.SetProperty(_endpointUID, "VolumeLevelScalar",
-                                        new ChannelVolume { Channel = Held, Volume = Left_Right_Volume[0] }, out cmErr);
+                                        new ChannelVolume { Channel = channel, Volume = level[0] }, out cmErr);
                 }
             }
         }
