@@ -250,14 +250,14 @@ namespace TordaVan.Driver
             return configManager.jsonHeadTrackingConfig.HotKey != 0;
         }
 
-        public void LoadRecenterConfig(ref double acceleration, ref double gyroscope, ref double nodRatio,
-            ref double turnRatio, ref bool isEnabled)
+        public void LoadRecenterConfig(ref double detectionTime, ref double fadingTime, ref double yawShiftThreshold,
+            ref double yawPathThreshold, ref bool isEnabled)
         {
             var config = configManager.jsonHeadTrackingConfig;
-            acceleration = config.DetectionTime;
-            gyroscope = config.FadingTime;
-            nodRatio = config.YawShiftThreshold;
-            turnRatio = config.YawPathThreshold;
+            detectionTime = config.DetectionTime;
+            fadingTime = config.FadingTime;
+            yawShiftThreshold = config.YawShiftThreshold;
+            yawPathThreshold = config.YawPathThreshold;
             isEnabled = config.AutoReset == 1;
         }
 

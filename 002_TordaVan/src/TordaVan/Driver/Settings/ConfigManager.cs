@@ -28,7 +28,7 @@ namespace TordaVan.Driver.Settings
         const string endpointListShowFileName = "EndpointListShow.json";
         const string eqProfileFileName = "EQProfile.json";
         const string ledFileName = "LED.json";
-        const string langDisplayName = "LanguageDisplayName.json";
+        const string langDisplayNameFileName = "LanguageDisplayName.json";
         string appConfigPath = string.Empty;
         string appTempPath = string.Empty;
         Dictionary<string, string> dictLangDisplay = new Dictionary<string, string>();
@@ -107,7 +107,7 @@ namespace TordaVan.Driver.Settings
         }
         private string GetLangDisplayNamePath()
         {
-            return Path.Combine(appConfigPath, "Resources", "Language", langDisplayName);
+            return Path.Combine(appConfigPath, "Resources", "Language", langDisplayNameFileName);
         }
         public void SaveEndpointListOrder(List<string> deviceList)
         {

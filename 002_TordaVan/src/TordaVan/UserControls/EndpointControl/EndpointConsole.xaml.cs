@@ -30,7 +30,7 @@ namespace TordaVan.UserControls.EndpointControl
 
         private bool isMouseDown;
         private double startPosition;
-        private int leftBorder;
+        private int grabOffsetX;
 
         /// <summary>
         /// Resolves the hosting window on every access. Window.GetWindow returns null while the
@@ -348,7 +348,7 @@ namespace TordaVan.UserControls.EndpointControl
                 // Keeps the grab point under the pointer: the shift is the pointer's x inside the
                 // console minus the x recorded at press. Grabbed at 30 and now at 42, the console
                 // moves 12 to the right.
-                Canvas.SetLeft(this, Canvas.GetLeft(this) + e.GetPosition(this).X - leftBorder);
+                Canvas.SetLeft(this, Canvas.GetLeft(this) + e.GetPosition(this).X - grabOffsetX);
 
                 // The window receives the total offset since the press, not the last step.
                 MW.OnEndpointConsoleOrderdChanged(this, Canvas.GetLeft(this) - startPosition);
@@ -369,7 +369,7 @@ namespace TordaVan.UserControls.EndpointControl
             // Raised above the other consoles while dragged; set back to 0 on release.
             Panel.SetZIndex(this, 1);
             // Grab offset within the console, rounded to a whole pixel.
-            leftBorder = Convert.ToInt32(e.GetPosition(this).X);
+            grabOffsetX = Convert.ToInt32(e.GetPosition(this).X);
             MW.OnEndpointConsoleMoved();
             // Set last so no move is handled before the start values are recorded.
             isMouseDown = true;
