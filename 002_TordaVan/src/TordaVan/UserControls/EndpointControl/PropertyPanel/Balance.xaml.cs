@@ -162,7 +162,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
         {
             //應先取得數值初始化元件
 
-            int value = Convert.ToInt32(_balanceValue) * 5;
+            int value = _balanceValue * 5;
 
             string Balance_RValue = string.Format("{0}%", value);
             string Balance_LValue = string.Format("{0}%", 100 - value);

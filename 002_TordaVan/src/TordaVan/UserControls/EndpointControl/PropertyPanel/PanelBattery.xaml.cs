@@ -62,7 +62,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
         void resetTimerMonitorBattery(bool monitor, int updateInterval = 10000)
         {
-            batteryQueryTimer?.Change(-1, -1);
+            batteryQueryTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
             batteryQueryTimer = null;
 
             if (monitor)
