@@ -12,7 +12,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
     public partial class EffectSwitchControl : UserControl
     {
         public Guid AudioEndpointUID { get; set; }
-        public CmLicenseCategory licenseCategoryObj { get; set; }
+        public CmLicenseCategory licenseCategory { get; set; }
         public CmDataFlow dataFlow { get; set; }
 
         public EffectSwitchControl()
@@ -31,7 +31,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
         /// </summary>
         public string PropertyName()
         {
-            return TordaVan.Driver.EffectProperty.GetEnableName(licenseCategoryObj, dataFlow);
+            return TordaVan.Driver.EffectProperty.GetEnableName(licenseCategory, dataFlow);
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
         /// </summary>
         public void RefreshLang()
         {
-            Label_Name.Content = TryFindResource("Text_Effect_" + licenseCategoryObj.ToString());
+            Label_Name.Content = TryFindResource("Text_Effect_" + licenseCategory.ToString());
         }
 
         private void CheckBox_Switch_Click(object sender, RoutedEventArgs e)

@@ -183,15 +183,15 @@ namespace TordaVan.UserControls.EndpointControl.PropertyPanel
 
                 // AI Magic Voice is shown only through the MV2 control added above, so on playback
                 // endpoints it gets no control at all.
-                foreach (var ctrl in effectList)
+                foreach (var category in effectList)
                 {
                     // Don't arrange AI Magic Voice into custom effect panel
-                    if (ctrl == CmLicenseCategory.CLC_AIMagicVoice)
+                    if (category == CmLicenseCategory.CLC_AIMagicVoice)
                         continue;
 
                     var eff = new EffectSwitchControl();
                     eff.AudioEndpointUID = _devInfo.audEndptUID;
-                    eff.licenseCategoryObj = ctrl;
+                    eff.licenseCategory = category;
                     eff.dataFlow = _devInfo.dataFlow;
                     eff.Margin = new Thickness(0, 0, 0, 5);
                     StackPanel_EffectButtonList.Children.Add(eff);
