@@ -563,8 +563,8 @@ namespace Zalrerel
         {
             // Four bytes per Int32 element; a length of 5 allocates 20 bytes. A zero-length array
             // still allocates a non-zero pointer, which is freed afterwards.
-            ptr = Marshal.AllocHGlobal(((int[])arrDat).Length * 4);
-            Marshal.Copy(arrDat, 0, ptr, ((int[])arrDat).Length);
+            ptr = Marshal.AllocHGlobal(arrDat.Length * 4);
+            Marshal.Copy(arrDat, 0, ptr, arrDat.Length);
             return true;
         }
 
@@ -586,9 +586,9 @@ namespace Zalrerel
             long baseAddr = arrDat.ToInt64();
             // Marshal.SizeOf gives the unmanaged size, which is 16 for Guid and the pointer size
             // for CmWString, so the stride follows the process bitness.
-            int iLen = Marshal.SizeOf(typeof(T));
+            int elemSize = Marshal.SizeOf(typeof(T));
             for (int i = 0; i < arrLen; ++i)
-                arr[i] = Marshal.PtrToStructure<T>(new IntPtr(baseAddr + (i * iLen)));
+                arr[i] = Marshal.PtrToStructure<T>(new IntPtr(baseAddr + (i * elemSize)));
             return true;
         }
 
