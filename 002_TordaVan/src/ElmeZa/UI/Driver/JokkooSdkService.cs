@@ -123,8 +123,8 @@ namespace ElmeZa.UI.Driver
                 {
                     if (_sdk != null)
                     {
-                        bool flag = _sdk.Deinitialize(out var cmErr);
-                        if (!flag)
+                        bool ok = _sdk.Deinitialize(out var cmErr);
+                        if (!ok)
                         {
                             LogHelper.Error($"cmJokkooSDK Deinitialize Failed. (Dispose) CmErr={cmErr}");
                         }
@@ -307,8 +307,8 @@ namespace ElmeZa.UI.Driver
             try
             {
                 // On failure the instance is kept, so a later Reset or Dispose can try again.
-                bool flag = _sdk.Deinitialize(out var cmErr);
-                if (!flag)
+                bool ok = _sdk.Deinitialize(out var cmErr);
+                if (!ok)
                 {
                     LogHelper.Error($"cmJokkooSDK Deinitialize Failed. CmErr={cmErr}");
                     return false;
