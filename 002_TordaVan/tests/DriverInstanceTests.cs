@@ -104,7 +104,7 @@ namespace TordaVan.Tests
             Assert.Equal("Headphones", render.displayName);
             Assert.Equal(CmJackType.CJT_Headphone, render.jackType);
             Assert.Equal(0x0D8C, render.usbVendorID);
-            Assert.Equal("CMA196", render.string50);
+            Assert.Equal("CMA196", render.verboseName);
             Assert.Equal(2, render.channelCount);
             Assert.StartsWith("SWD\\MMDEVAPI\\", render.instanceID);
             Assert.Contains(CmLicenseCategory.CLC_HeadTracking, render.licenseCategoryList);

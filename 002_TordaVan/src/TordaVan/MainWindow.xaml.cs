@@ -970,7 +970,7 @@ namespace TordaVan
         List<EndpointConsole> tempConsoleList = new List<EndpointConsole>();
 
         /// <summary>
-        /// Snapshot of the visible consoles sorted by current Left. OnEndpointConsoleOrderdChanged
+        /// Snapshot of the visible consoles sorted by current Left. OnEndpointConsoleOrderChanged
         /// compares and swaps only against this list.
         /// </summary>
         public void OnEndpointConsoleMoved()
@@ -986,7 +986,7 @@ namespace TordaVan
         /// The rightmost only checks its left neighbour while moving left. A middle console checks
         /// both sides whatever the direction.
         /// </summary>
-        public void OnEndpointConsoleOrderdChanged(EndpointConsole epConsole, double movedPixel)
+        public void OnEndpointConsoleOrderChanged(EndpointConsole epConsole, double movedPixel)
         {
             if (tempConsoleList.Contains(epConsole))
             {

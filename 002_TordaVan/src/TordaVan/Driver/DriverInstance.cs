@@ -166,7 +166,7 @@ namespace TordaVan.Driver
             GetProperty(uid, "DriverVersion", out dev.driverVersion, out err);
             GetProperty(uid, "USBRevisionNumber", out dev.usbRevisionNumber, out err);
             GetProperty(uid, "ChannelCount", out dev.channelCount, out err);
-            GetProperty(uid, "VerboseName", out dev.string50, out err);
+            GetProperty(uid, "VerboseName", out dev.verboseName, out err);
             GetProperty(uid, "LicenseCategory", out int[] categories, out err);
             dev.licenseCategoryList = categories.Select(x => (CmLicenseCategory)x).ToList();
             return dev;
@@ -355,8 +355,8 @@ namespace TordaVan.Driver
             if (category == CMHIDCategory.CMHID_EMU || !GetSupportedList(dev.ZalreRelHIDObj).Contains((byte)category))
                 return IntPtr.Zero;
             if (category == CMHIDCategory.CMHID_NR &&
-                !(dev.string50 == "6646X1" && dev.dataFlow == CmDataFlow.CDF_Capture) &&
-                !(dev.string50 == "CMA196" && dev.dataFlow == CmDataFlow.CDF_Render))
+                !(dev.verboseName == "6646X1" && dev.dataFlow == CmDataFlow.CDF_Capture) &&
+                !(dev.verboseName == "CMA196" && dev.dataFlow == CmDataFlow.CDF_Render))
                 return IntPtr.Zero;
             return dev.ZalreRelHIDObj;
         }

@@ -63,7 +63,7 @@ namespace TordaVan.Driver.DeviceInfo
         /// <summary>
         /// 目前裝置的verboseName -> 舊的端點名稱。
         /// </summary>
-        public string string50;
+        public string verboseName;
         /// <summary>
         /// 支援的授權類別。
         /// </summary>
@@ -104,7 +104,7 @@ namespace TordaVan.Driver.DeviceInfo
             driverVersion = string.Empty;
             usbRevisionNumber = string.Empty;
             channelCount = 0;
-            string50 = string.Empty;
+            verboseName = string.Empty;
             // The list starts empty rather than null, so it can be filled or enumerated without
             // first being created.
             licenseCategoryList = new List<CmLicenseCategory>();

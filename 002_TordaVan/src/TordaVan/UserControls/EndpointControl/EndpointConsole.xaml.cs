@@ -57,10 +57,10 @@ namespace TordaVan.UserControls.EndpointControl
 
             this.InitializeComponent();
 
-            // Decides the orange border once, at construction: it is hidden when string50 is empty
+            // Decides the orange border once, at construction: it is hidden when verboseName is empty
             // and at most one license category is present. InitAllPanel later copies this
             // visibility to the panels' own borders, so it must be set before Loaded.
-            if (devInfo.string50 == string.Empty && devInfo.licenseCategoryList.Count <= 1)
+            if (devInfo.verboseName == string.Empty && devInfo.licenseCategoryList.Count <= 1)
             {
                 Border_IsCMDevice.Visibility = Visibility.Hidden;
             }
@@ -137,9 +137,9 @@ namespace TordaVan.UserControls.EndpointControl
                             //AI Noise Reduction
                             case (byte)CMHIDCategory.CMHID_NR:
                                 //X1
-                                if (_devInfo.string50.Equals("6646X1") && _devInfo.dataFlow == CmDataFlow.CDF_Capture)
+                                if (_devInfo.verboseName.Equals("6646X1") && _devInfo.dataFlow == CmDataFlow.CDF_Capture)
                                 {
-                                    // Only these two string50 and data-flow pairs send noise
+                                    // Only these two verboseName and data-flow pairs send noise
                                     // reduction. Any other combination reaches break without a
                                     // write.
                                     if (!_devInfo.licenseCategoryList.Contains(CmLicenseCategory.CLC_AINoiseReduction))
@@ -150,7 +150,7 @@ namespace TordaVan.UserControls.EndpointControl
                                                                               (byte)value);
                                 }
                                 //X1 Pro
-                                else if (_devInfo.string50.Equals("CMA196") && _devInfo.dataFlow == CmDataFlow.CDF_Render)
+                                else if (_devInfo.verboseName.Equals("CMA196") && _devInfo.dataFlow == CmDataFlow.CDF_Render)
                                 {
                                     if(!_devInfo.licenseCategoryList.Contains(CmLicenseCategory.CLC_AINoiseReduction))
                                         continue;
@@ -351,7 +351,7 @@ namespace TordaVan.UserControls.EndpointControl
                 Canvas.SetLeft(this, Canvas.GetLeft(this) + e.GetPosition(this).X - grabOffsetX);
 
                 // The window receives the total offset since the press, not the last step.
-                MW.OnEndpointConsoleOrderdChanged(this, Canvas.GetLeft(this) - startPosition);
+                MW.OnEndpointConsoleOrderChanged(this, Canvas.GetLeft(this) - startPosition);
                 Console.WriteLine(string.Format("MouseMove: {0}", Canvas.GetLeft(this) - startPosition));
             }
         }
